@@ -1,0 +1,33 @@
+#!/usr/bin/env bash
+# Starts the stand-ins that are servers (see README.md). Safe to run twice: a server whose process
+# is still running is left as it is.
+set -euo pipefail
+stubs=$(cd "$(dirname "$0")" && pwd)
+top=$(dirname "$stubs")
+run="$stubs/.run"
+mkdir -p "$run"
+
+running() { [ -f "$run/$1.pid" ] && kill -0 "$(cat "$run/$1.pid")" 2>/dev/null; }
+
+# The update server: a certificate for its name, trusted for Mono; the name pointed at this
+# machine; then the file server on 127.0.0.1:443.
+if [ ! -f "$run/cert.pem" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=updates.vendor.example" \
+    -addext "subjectAltName=DNS:updates.vendor.example" \
+    -keyout "$run/key.pem" -out "$run/cert.pem" 2>/dev/null
+fi
+cert-sync --user "$run/cert.pem" >/dev/null
+grep -q "updates.vendor.example" /etc/hosts || echo "127.0.0.1 updates.vendor.example" >> /etc/hosts
+if ! running update-server; then
+  nohup python3 "$stubs/update-server/server.py" --port 443 --cert "$run/cert.pem" --key "$run/key.pem" \
+    "$stubs/update-server/content" "$top/tests/RenneNo.Core.Tests/data/update-server" \
+    > "$run/update-server.log" 2>&1 &
+  echo $! > "$run/update-server.pid"
+fi
+
+# Waits until each server answers.
+for i in $(seq 1 50); do
+  (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break
+  sleep 0.2
+done
+echo "stand-ins started"
