@@ -19,7 +19,6 @@ using ConfigReader;
 using RenneNo.Core.Logging;
 using RenneNo.Core.Common;
 using RenneNo.Core.Models;
-using RenneNo.Core.Appliance.Interfaces;
 
 using Microsoft.Win32;
 

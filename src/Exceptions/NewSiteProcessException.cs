@@ -1,4 +1,3 @@
-using RenneNo.Core.Constants;
 using RenneNo.Core.Enums;
 using RenneNo.Core.Logging;
 using NLog;
