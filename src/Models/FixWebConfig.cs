@@ -103,7 +103,7 @@ namespace RenneNo.Core.Models
         /// <returns></returns>
         public string fnGetMongoPassword()
         {
-            return ConfigReader.ConfigReader.DecryptText(strMongoPassword_Enc, "");
+            return ConfigReader.ConfigReader.DecryptText(strMongoPassword_Enc, "ENCRYPTION_KEY_PLACEHOLDER");
         }
 
         public string fnGetPropertyValueUsingKeyName(string strKeyName)
