@@ -369,8 +369,8 @@ namespace RenneNo.Core.Appliance
 
                 foreach (var cert in store.Certificates)
                 {
-                    // toBeChecked records that the certificate was already added by the export
-                    // check, so the branches below do not add it a second time.
+                    // toBeChecked records that the certificate failed the export check, so the
+                    // branches below leave it out.
                     bool isExportable = true, toBeChecked = false;
 
                     if (bShouldBeExportable)
@@ -387,9 +387,8 @@ namespace RenneNo.Core.Appliance
                             isExportable = false;
                         }
 
-                        if (isExportable)
+                        if (!isExportable)
                         {
-                            lstValidCerts.Add(cert);
                             toBeChecked = true;
                         }
                     }
