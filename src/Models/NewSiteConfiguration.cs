@@ -220,7 +220,7 @@ namespace RenneNo.Core.Models
             strGSSFolderPath = $@"C:\appliancefolder\{this.strSiteName}\GSSFolder";
             // This performs a network fetch from the update server during construction. A failed
             // fetch is only logged and leaves the versions empty.
-            siteVersions = new SiteVersions(strSiteName);
+            siteVersions = new SiteVersions(this.strSiteName);
             // iPort must be set before fnSetEndpointNames is called, because the port is stripped
             // from endpoint names using this value.
             this.iPort = iPort;
@@ -233,19 +233,19 @@ namespace RenneNo.Core.Models
         /// <param name="iPort">An integer representing the port number.</param>
         public void fnSetSiteName(string strSiteName, int iPort)
         {
-            // The stored name is lower-cased and trimmed. The folder paths and the version fetch
-            // below use the argument as passed.
+            // The stored name is lower-cased and trimmed, and the folder paths and the version
+            // fetch below use it.
             this.strSiteName = strSiteName.ToLower().Trim();
-            strIndividualFolder = $@"C:\appliancefolder\{strSiteName}\hybridkeys\individual";
-            strCorporateFolder = $@"C:\appliancefolder\{strSiteName}\hybridkeys\corporate";
-            strGSSFolderPath = $@"C:\appliancefolder\{strSiteName}\GSSFolder";
+            strIndividualFolder = $@"C:\appliancefolder\{this.strSiteName}\hybridkeys\individual";
+            strCorporateFolder = $@"C:\appliancefolder\{this.strSiteName}\hybridkeys\corporate";
+            strGSSFolderPath = $@"C:\appliancefolder\{this.strSiteName}\GSSFolder";
             // Changing the site resets the mail server choice to "not chosen". Any mail settings
             // must be supplied again afterwards.
             iEmailServerType = -2;
 
             // This replaces the previous versions and fetches again from the update server for the
             // new site.
-            siteVersions = new SiteVersions(strSiteName);
+            siteVersions = new SiteVersions(this.strSiteName);
 
             this.iPort = iPort;
         }
