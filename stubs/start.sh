@@ -25,9 +25,21 @@ if ! running update-server; then
   echo $! > "$run/update-server.pid"
 fi
 
+# The MongoDB server: a small wire-protocol server on 127.0.0.1:27017, built first and run from a
+# copy, so that later builds of the solution don't overwrite the running program.
+if ! running mongo-server; then
+  dotnet build "$stubs/mongo-server/mongo-server.csproj" -v q -nologo >/dev/null
+  rm -rf "$run/mongo-server" && cp -r "$stubs/mongo-server/bin/Debug/net48" "$run/mongo-server"
+  nohup mono "$run/mongo-server/mongo-server.exe" 27017 \
+    > "$run/mongo-server.log" 2>&1 &
+  echo $! > "$run/mongo-server.pid"
+fi
+
 # Waits until each server answers.
-for i in $(seq 1 50); do
-  (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break
-  sleep 0.2
+for port in 443 27017; do
+  for i in $(seq 1 50); do
+    (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break
+    sleep 0.2
+  done
 done
 echo "stand-ins started"
