@@ -107,15 +107,8 @@ namespace MongoServerStandIn
                 command = command[0].AsBsonDocument;
             string strDatabase = strCollection.Split('.')[0];
             byte[] reply = fnRunCommand(command, strDatabase, iConnectionId).ToBson();
-
-            MemoryStream message = new MemoryStream();
-            BinaryWriter writer = new BinaryWriter(message);
-            writer.Write(0);      // response flags
-            writer.Write(0L);     // cursor id
-            writer.Write(0);      // starting from
-            writer.Write(1);      // number returned
-            writer.Write(reply);
-            fnWriteMessage(stream, OP_REPLY, iRequestId, message.ToArray());
+            // Response flags, cursor id, starting from, number returned, the document.
+            fnWriteMessage(stream, OP_REPLY, iRequestId, writer => { writer.Write(0); writer.Write(0L); writer.Write(0); writer.Write(1); writer.Write(reply); });
         }
 
         /// <summary>
@@ -154,15 +147,9 @@ namespace MongoServerStandIn
                 command[sequence.Name] = sequence.Value;
             string strDatabase = command.GetValue("$db", "admin").ToString();
             BsonDocument reply = fnRunCommand(command, strDatabase, iConnectionId);
-            if ((uFlags & MORE_TO_COME) != 0)
-                return;
-
-            MemoryStream message = new MemoryStream();
-            BinaryWriter writer = new BinaryWriter(message);
-            writer.Write(0u);           // flags
-            writer.Write((byte)0);      // section kind 0: body
-            writer.Write(reply.ToBson());
-            fnWriteMessage(stream, OP_MSG, iRequestId, message.ToArray());
+            // Flags, section kind 0 (body), the document.
+            if ((uFlags & MORE_TO_COME) == 0)
+                fnWriteMessage(stream, OP_MSG, iRequestId, writer => { writer.Write(0u); writer.Write((byte)0); writer.Write(reply.ToBson()); });
         }
 
         /// <summary>
@@ -249,13 +236,11 @@ namespace MongoServerStandIn
         /// </summary>
         private static BsonDocument fnCreateUser(BsonDocument command, string strDatabase)
         {
-            if (!command["createUser"].IsString || command["createUser"].AsString.Length == 0)
-                return fnError(2, "BadValue", "User name must be a non-empty string");
             if (!command.Contains("roles") || !command["roles"].IsBsonArray)
                 return fnError(9, "FailedToParse", "\"createUser\" command requires a \"roles\" array");
             if (strDatabase != "$external" && (!command.Contains("pwd") || !command["pwd"].IsString))
                 return fnError(2, "BadValue", "Must provide a 'pwd' field for all user documents, except those with '$external' as the user's source db");
-            string strUser = command["createUser"].AsString;
+            string strUser = command["createUser"].ToString();
             lock (users)
             {
                 Dictionary<string, BsonDocument> usersOfDatabase;
@@ -273,18 +258,21 @@ namespace MongoServerStandIn
             return new BsonDocument { { "ok", 0.0 }, { "errmsg", strMessage }, { "code", iCode }, { "codeName", strCodeName } };
         }
 
-        private static void fnWriteMessage(Stream stream, int iOpCode, int iResponseTo, byte[] body)
+        /// <summary>
+        /// Writes a message: the header (length, request id, the request it answers, opcode), then the body.
+        /// </summary>
+        private static void fnWriteMessage(Stream stream, int iOpCode, int iResponseTo, Action<BinaryWriter> fnWriteBody)
         {
             MemoryStream message = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(message);
-            writer.Write(16 + body.Length);
+            writer.Write(0);
             writer.Write(Interlocked.Increment(ref iLastRequestId));
             writer.Write(iResponseTo);
             writer.Write(iOpCode);
-            writer.Write(body);
-            byte[] bytes = message.ToArray();
-            stream.Write(bytes, 0, bytes.Length);
-            stream.Flush();
+            fnWriteBody(writer);
+            writer.Seek(0, SeekOrigin.Begin);
+            writer.Write((int)message.Length);
+            stream.Write(message.GetBuffer(), 0, (int)message.Length);
         }
 
         private static BsonDocument fnReadDocument(byte[] buffer, ref int iPosition)
