@@ -2,8 +2,7 @@
 // 127.0.0.1 on the port given as its argument and speaks the part of MongoDB's wire protocol that the
 // .NET driver uses: the legacy OP_QUERY handshake, answered with OP_REPLY, and OP_MSG. Messages are
 // read and written with MongoDB.Bson. It knows the commands hello/isMaster, ping, buildInfo,
-// createUser and dropUser (users kept per database in memory for the life of the process; the tests
-// drop the users they create) and endSessions; any other command gets MongoDB's "no such command"
+// createUser (users kept per database in memory for the life of the process) and endSessions; any other command gets MongoDB's "no such command"
 // error. Every reply is computed from the request and the state kept here. No data is stored, no
 // authentication is done, and no compression is offered.
 using MongoDB.Bson;
@@ -183,15 +182,6 @@ namespace MongoServerStandIn
                     };
                 case "createUser":
                     return fnCreateUser(command, strDatabase);
-                case "dropUser":
-                    lock (users)
-                    {
-                        Dictionary<string, BsonDocument> usersOfDatabase;
-                        string strUser = command[0].ToString();
-                        if (users.TryGetValue(strDatabase, out usersOfDatabase) && usersOfDatabase.Remove(strUser))
-                            return new BsonDocument("ok", 1.0);
-                        return fnError(11, "UserNotFound", string.Format("User '{0}@{1}' not found", strUser, strDatabase));
-                    }
                 default:
                     return fnError(59, "CommandNotFound", string.Format("no such command: '{0}'", strName));
             }

@@ -6,6 +6,7 @@ using RenneNo.Core.Appliance;
 using RenneNo.Core.Models;
 using RenneNo.Core.Sites;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -42,13 +43,6 @@ namespace RenneNo.Core.Tests
             return iPort;
         }
 
-        /// <summary>Drops the user admin@admin from the stand-in; the answer tells whether it was there.</summary>
-        private static bool fnDropAdminUser()
-        {
-            try { return mongo.fnConnectToMongoClient(PORT).GetDatabase("admin").RunCommand<BsonDocument>(new BsonDocument("dropUser", "admin"))["ok"].ToDouble() == 1; }
-            catch (MongoDB.Driver.MongoCommandException) { return false; }
-        }
-
         private static string fnAppSetting(string strPath, string strKey)
         {
             XmlDocument xmlDocument = new XmlDocument();
@@ -72,17 +66,24 @@ namespace RenneNo.Core.Tests
         [Fact]
         public void AddSuperUser_CreatesTheUserOnce()
         {
-            fnDropAdminUser();
-            try
+            // A stand-in of its own on a free port, so that the user isn't there yet.
+            string strPort = fnFreePort().ToString();
+            using (Process server = Process.Start(new ProcessStartInfo("mono", "mongo-server.exe " + strPort) { UseShellExecute = false }))
             {
-                Assert.NotNull(mongo.fnConnectToMongoClient(PORT));
-                Assert.True(mongo.fnAddSuperUserToMongo(fnInput()));
-                // The server answers 51003 "User \"admin@admin\" already exists".
-                Assert.False(mongo.fnAddSuperUserToMongo(fnInput()));
-            }
-            finally
-            {
-                Assert.True(fnDropAdminUser());
+                try
+                {
+                    for (int i = 0; i < 100 && mongo.fnIsPortAvailable("127.0.0.1", int.Parse(strPort)); i++)
+                        Thread.Sleep(100);
+                    MongoInput mongoInput = new MongoInput(strPort, "h9mongo", "h9mongo", SymmIOS.Encrypt("h9-secret", Constants.IOSEXCHANGE), "MongoDB_h9");
+                    Assert.NotNull(mongo.fnConnectToMongoClient(strPort));
+                    Assert.True(mongo.fnAddSuperUserToMongo(mongoInput));
+                    // The server answers 51003 "User \"admin@admin\" already exists".
+                    Assert.False(mongo.fnAddSuperUserToMongo(mongoInput));
+                }
+                finally
+                {
+                    server.Kill();
+                }
             }
         }
 
