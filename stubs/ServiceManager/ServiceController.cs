@@ -1,7 +1,10 @@
 // Stand-in for Windows' service control manager (System.ServiceProcess.ServiceController), whose
 // Mono version throws NotImplementedException off Windows. The installed services are the subkeys
 // of HKLM\System\CurrentControlSet\Services in the registry; a service's status is kept in a value
-// of its key. No process is started or stopped: only the state the library reads is kept.
+// of its key. Mono's registry keeps key names lower-cased, so a service's name as registered is read
+// from its key's value "StandInName", else from its DisplayName when that is the key's name in
+// another case, else it is the key's name. No process is started or stopped: only the state the
+// library reads is kept.
 using Microsoft.Win32;
 using System.Linq;
 using System.Threading;
@@ -29,6 +32,7 @@ namespace System.ServiceProcess
     {
         private const string strServicesPath = @"System\CurrentControlSet\Services";
         private const string strStatusValueName = "StandInStatus";
+        private const string strNameValueName = "StandInName";
 
         /// <summary>
         /// Opens the service with this name; throws InvalidOperationException when none is installed.
@@ -105,7 +109,22 @@ namespace System.ServiceProcess
         public static ServiceController[] GetServices()
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(strServicesPath))
-                return key == null ? new ServiceController[0] : key.GetSubKeyNames().Select(name => new ServiceController(name)).ToArray();
+                return key == null ? new ServiceController[0] : key.GetSubKeyNames().Select(name => new ServiceController(RegisteredName(name))).ToArray();
+        }
+
+        /// <summary>
+        /// The name the service was registered under, in its own case.
+        /// </summary>
+        private static string RegisteredName(string strKeyName)
+        {
+            using (RegistryKey key = OpenKey(strKeyName, false))
+            {
+                if (key?.GetValue(strNameValueName) is string strName && strName.Equals(strKeyName, StringComparison.OrdinalIgnoreCase))
+                    return strName;
+                if (key?.GetValue("DisplayName") is string strDisplayName && strDisplayName.Equals(strKeyName, StringComparison.OrdinalIgnoreCase))
+                    return strDisplayName;
+                return strKeyName;
+            }
         }
 
         private void SetStatus(ServiceControllerStatus status)
