@@ -11,8 +11,10 @@ running() { [ -f "$run/$1.pid" ] && kill -0 "$(cat "$run/$1.pid")" 2>/dev/null; 
 
 # The update server: a certificate for its name, trusted for Mono; the name pointed at this
 # machine; then the file server on 127.0.0.1:443.
+# cert-sync files Mono's trust by subject: a subject of its own for each certificate keeps the
+# removal of an older one from taking the new one with it.
 if [ ! -f "$run/cert.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=updates.vendor.example" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=updates.vendor.example/OU=stand-in $(date +%s%N)" \
     -addext "subjectAltName=DNS:updates.vendor.example" \
     -keyout "$run/key.pem" -out "$run/cert.pem" 2>/dev/null
 fi
