@@ -43,13 +43,6 @@ namespace RenneNo.Core.Tests
             return iPort;
         }
 
-        private static string fnAppSetting(string strPath, string strKey)
-        {
-            XmlDocument xmlDocument = new XmlDocument();
-            xmlDocument.Load(strPath);
-            return xmlDocument.SelectSingleNode($"configuration/appSettings/add[@key='{strKey}']")?.Attributes["value"].Value;
-        }
-
         private static void fnWriteWebConfig(string strPath, params string[] keys)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(strPath)));
@@ -172,9 +165,9 @@ namespace RenneNo.Core.Tests
                 Assert.Equal("", strError);
                 foreach (string strPath in new[] { strManager, strWorkspace })
                 {
-                    Assert.Equal(PORT, ConfigReader.ConfigReader.DecryptText(fnAppSetting(strPath, "db_port"), CONFIG_KEY));
-                    Assert.Equal("admin", ConfigReader.ConfigReader.DecryptText(fnAppSetting(strPath, "db_username"), CONFIG_KEY));
-                    Assert.Equal("h9-secret", ConfigReader.ConfigReader.DecryptText(fnAppSetting(strPath, "db_password"), CONFIG_KEY));
+                    Assert.Equal(PORT, ConfigReader.ConfigReader.DecryptText(TestSupport.fnReadAppSettings(strPath)["db_port"], CONFIG_KEY));
+                    Assert.Equal("admin", ConfigReader.ConfigReader.DecryptText(TestSupport.fnReadAppSettings(strPath)["db_username"], CONFIG_KEY));
+                    Assert.Equal("h9-secret", ConfigReader.ConfigReader.DecryptText(TestSupport.fnReadAppSettings(strPath)["db_password"], CONFIG_KEY));
                 }
 
                 // A manager Web.config without db_username is reported and left as it was.
@@ -218,10 +211,10 @@ namespace RenneNo.Core.Tests
                 Assert.NotNull(quatefenSite.siteManager);
                 MongoInput mongoInput = fnInput();
                 Assert.True(mongo.fnCopySettingsToSites(new List<QuatefenSite> { quatefenSite }, mongoInput));
-                Assert.Equal("127.0.0.1", fnAppSetting(strWebConfig, "db_server"));
-                Assert.Equal(PORT, fnAppSetting(strWebConfig, "db_port"));
-                Assert.Equal("admin", fnAppSetting(strWebConfig, "db_username"));
-                Assert.Equal(mongoInput.strPassword, fnAppSetting(strWebConfig, "db_password"));
+                Assert.Equal("127.0.0.1", TestSupport.fnReadAppSettings(strWebConfig)["db_server"]);
+                Assert.Equal(PORT, TestSupport.fnReadAppSettings(strWebConfig)["db_port"]);
+                Assert.Equal("admin", TestSupport.fnReadAppSettings(strWebConfig)["db_username"]);
+                Assert.Equal(mongoInput.strPassword, TestSupport.fnReadAppSettings(strWebConfig)["db_password"]);
             }
             finally
             {
@@ -249,10 +242,10 @@ namespace RenneNo.Core.Tests
             {
                 MongoInput mongoInput = fnInput();
                 Assert.True(mongo.fnCopySettingsToHybridService(mongoInput));
-                Assert.Equal("127.0.0.1", fnAppSetting(strConfig, "db_server"));
-                Assert.Equal(PORT, fnAppSetting(strConfig, "db_port"));
-                Assert.Equal("admin", fnAppSetting(strConfig, "db_username"));
-                Assert.Equal(mongoInput.strPassword, fnAppSetting(strConfig, "db_password"));
+                Assert.Equal("127.0.0.1", TestSupport.fnReadAppSettings(strConfig)["db_server"]);
+                Assert.Equal(PORT, TestSupport.fnReadAppSettings(strConfig)["db_port"]);
+                Assert.Equal("admin", TestSupport.fnReadAppSettings(strConfig)["db_username"]);
+                Assert.Equal(mongoInput.strPassword, TestSupport.fnReadAppSettings(strConfig)["db_password"]);
             }
             finally
             {

@@ -149,14 +149,6 @@ namespace RenneNo.Core.Tests
             }
         }
 
-        /// <summary>LocalMachine\My, opened for writing (reopened, it reads its certificates again).</summary>
-        internal static X509Store fnOpenMachineStore()
-        {
-            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadWrite);
-            return store;
-        }
-
         [Fact]
         public void fnInstallCertificate_AddsToTheMachineStoreAndWritesTheMarker()
         {
@@ -173,7 +165,7 @@ namespace RenneNo.Core.Tests
                 // no "successfully", so the job reports false once the store and marker are done.
                 Assert.False(manager.fnInstallCertificate(site, out string strError));
                 Assert.Equal("", strError);
-                using (X509Store store = fnOpenMachineStore())
+                using (X509Store store = TestSupport.fnOpenMachineStore())
                     Assert.Single(store.Certificates.Find(X509FindType.FindByThumbprint, site.certificate.Thumbprint, false));
                 Assert.Equal(site.certificate.GetCertHashString(), fnMarker());
 
@@ -182,7 +174,7 @@ namespace RenneNo.Core.Tests
             }
             finally
             {
-                using (X509Store store = fnOpenMachineStore())
+                using (X509Store store = TestSupport.fnOpenMachineStore())
                     store.RemoveRange(store.Certificates.Find(X509FindType.FindByThumbprint, site.certificate.Thumbprint, false));
                 TestSupport.fnDelete(strMarker);
                 TestSupport.fnDelete(pfx);

@@ -27,7 +27,7 @@ namespace RenneNo.Core.Tests
             bool bHadToolFolder = Directory.Exists(strToolFolder);
             Directory.CreateDirectory(strToolFolder);
             File.WriteAllText(strMarker, KSecure.SymmIOS.Encrypt(site.certificate.GetCertHashString(), KSecure.Constants.IOSEXCHANGE));
-            using (X509Store store = NewSiteTests.fnOpenMachineStore())
+            using (X509Store store = TestSupport.fnOpenMachineStore())
                 store.Add(site.certificate);
             string strAppliance = "C:\\appliancefolder\\h10site", strWebRoot = "C:\\inetpub\\VirtualHosts\\h10site", strInstallers = NewSiteTests.InstallersFolder;
             string strZip = Path.Combine(strInstallers, NewSiteTests.Packages[0] + ".zip"), strOtherZip = Path.Combine(strInstallers, "quatefen_manager.v0.9.zip");
@@ -47,7 +47,7 @@ namespace RenneNo.Core.Tests
                 fnLayOut();
                 Assert.True(fnRollback(NewSiteProcessExceptionCode.CreateDirectoriesException, site));
                 Assert.False(Directory.Exists(strAppliance) || Directory.Exists(strWebRoot) || File.Exists(strMarker));
-                using (X509Store store = NewSiteTests.fnOpenMachineStore())
+                using (X509Store store = TestSupport.fnOpenMachineStore())
                     Assert.Empty(store.Certificates.Find(X509FindType.FindByThumbprint, site.certificate.Thumbprint, false));
                 Assert.True(File.Exists(strZip));
 
@@ -76,7 +76,7 @@ namespace RenneNo.Core.Tests
             }
             finally
             {
-                using (X509Store store = NewSiteTests.fnOpenMachineStore())
+                using (X509Store store = TestSupport.fnOpenMachineStore())
                     store.RemoveRange(store.Certificates.Find(X509FindType.FindByThumbprint, site.certificate.Thumbprint, false));
                 foreach (string strPath in new[] { strAppliance, strWebRoot, strInstallers, pfx, bHadToolFolder ? strMarker : strToolFolder })
                     TestSupport.fnDelete(strPath);

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Xml;
 
 namespace RenneNo.Core.Tests
 {
@@ -36,8 +39,27 @@ namespace RenneNo.Core.Tests
         /// </summary>
         public static void fnEnsureMachineStore()
         {
-            using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
-                store.Open(OpenFlags.ReadWrite);
+            using (fnOpenMachineStore()) { }
+        }
+
+        /// <summary>
+        /// LocalMachine\My, opened for writing (reopened, it reads its certificates again).
+        /// </summary>
+        public static X509Store fnOpenMachineStore()
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            return store;
+        }
+
+        /// <summary>
+        /// The appSettings entries of a config file, by key.
+        /// </summary>
+        public static Dictionary<string, string> fnReadAppSettings(string strPath)
+        {
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.Load(strPath);
+            return xmlDocument.SelectNodes("configuration/appSettings/add").Cast<XmlElement>().ToDictionary(e => e.GetAttribute("key"), e => e.GetAttribute("value"));
         }
 
         /// <summary>

@@ -28,13 +28,6 @@ namespace RenneNo.Core.Tests
         private static string fnAppSettings(IEnumerable<(string, string)> entries) =>
             "<configuration><configSections/><appSettings>" + string.Concat(entries.Select(e => $"<add key=\"{e.Item1}\" value=\"{e.Item2}\"/>")) + "</appSettings></configuration>";
 
-        private static Dictionary<string, string> fnReadAppSettings(string strPath)
-        {
-            XmlDocument xml = new XmlDocument();
-            xml.Load(strPath);
-            return xml.SelectNodes("configuration/appSettings/add").Cast<XmlElement>().ToDictionary(e => e.GetAttribute("key"), e => e.GetAttribute("value"));
-        }
-
         /// <summary>A site whose manager folder holds strWebConfig, registered in IIS.</summary>
         private static QuatefenSite fnMakeSite(string strWebConfig)
         {
@@ -154,7 +147,7 @@ namespace RenneNo.Core.Tests
                         File.WriteAllText(strNew, fnAppSettings(new[] { ("a", "new-a"), ("added", "y") }));
                         // bReplaceValues, bAddKeys, bDeleteKeys
                         Assert.True(fnUpdate(bOn, !bOn, bOn));
-                        var settings = fnReadAppSettings(strNew);
+                        var settings = TestSupport.fnReadAppSettings(strNew);
                         Assert.False(File.Exists(strKept));
                         Assert.Equal(bOn ? "new-a" : "old-a", settings["a"]);
                         Assert.Equal(!bOn, settings.ContainsKey("added"));
@@ -209,7 +202,7 @@ namespace RenneNo.Core.Tests
                 QuatefenSite site = fnMakeSite(fnAppSettings(lstKeys.Select(k => (k, "site-" + k))));
                 File.WriteAllText(strGHSConfig, fnAppSettings(lstKeys.Select(k => (k, "old")).Append(("logfilepath", "kept"))));
                 Assert.True(manager.fnCopySettings_GHS(site));
-                var settings = fnReadAppSettings(strGHSConfig);
+                var settings = TestSupport.fnReadAppSettings(strGHSConfig);
                 Assert.All(lstKeys, k => Assert.Equal("site-" + k, settings[k]));
                 Assert.Equal("kept", settings["logfilepath"]);
                 Assert.False(manager.fnCopySettings_GHS(null));
@@ -233,7 +226,7 @@ namespace RenneNo.Core.Tests
 
                 XmlDocument xml = new XmlDocument();
                 xml.Load(strGDSSConfig);
-                Assert.Equal("h8other,h8site", fnReadAppSettings(strGDSSConfig)["configuredsites"]);
+                Assert.Equal("h8other,h8site", TestSupport.fnReadAppSettings(strGDSSConfig)["configuredsites"]);
                 Assert.Single(xml.SelectNodes("configuration/configSections/section[@name='h8site']"));
                 XmlNodeList sections = xml.SelectNodes("configuration/h8site");
                 Assert.Single(sections);
