@@ -18,6 +18,9 @@ if [ ! -f "$run/cert.pem" ]; then
     -addext "subjectAltName=DNS:updates.vendor.example" \
     -keyout "$run/key.pem" -out "$run/cert.pem" 2>/dev/null
 fi
+# A sync that replaces an older certificate has been seen to leave Mono's BTLS store empty; a
+# second sync, a no-op otherwise, puts the certificate back.
+cert-sync --user "$run/cert.pem" >/dev/null
 cert-sync --user "$run/cert.pem" >/dev/null
 grep -q "updates.vendor.example" /etc/hosts || echo "127.0.0.1 updates.vendor.example" >> /etc/hosts
 if ! running update-server; then
