@@ -178,7 +178,7 @@ namespace RenneNo.Core.Exceptions
                 // The private manager method is found by name at runtime; renaming it or changing
                 // its parameters makes GetMethod return null, so the call throws and this returns
                 // false.
-                return (bool)(dynamicMethod.Invoke(newSiteManager,new object[] { newSiteConfiguration.fnGetCertificateFile(), newSiteConfiguration.fnGetCertificatePassword() }));
+                return (bool)(dynamicMethod.Invoke(newSiteManager,new object[] { newSiteConfiguration.fnGetCertificateFile(), typeof(NewSiteConfiguration).GetProperty("strCertificateSecuredPassword", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(newSiteConfiguration) }));
             }
             catch(Exception e)
             {

@@ -13,7 +13,7 @@ namespace RenneNo.Core.Logging
         /// <summary>
         /// Instance of Application Configuration.
         /// </summary>
-        private static ApplicationConfiguration applicationConfiguration = ApplicationConfiguration.GetInstance();
+        private static ApplicationConfiguration applicationConfiguration => ApplicationConfiguration.GetInstance();
 
         /// <summary>
         /// Instance of an NLog.NLogger class which logs all information message.

@@ -166,7 +166,7 @@ namespace RenneNo.Core.Models
                 // their previous values.
                 if (string.IsNullOrEmpty(strContents))
                 {
-                    strVersionsLink = strVersionsLink.Replace("json", "txt");
+                    strVersionsLink = $@"https://updates.vendor.example/applianceupdates/{strSiteName}/versions.txt";
                     strContents = GNetworking.fnReadContentsFromRemoteFile(strVersionsLink, false);
                 }
 

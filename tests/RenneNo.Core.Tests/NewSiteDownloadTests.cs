@@ -51,6 +51,21 @@ namespace RenneNo.Core.Tests
         }
 
         [Fact]
+        public void DownloadBinariesRemote_FailsWhenAPackageIsMissingOnTheServer()
+        {
+            TestSupport.fnDelete("Installers/h7missing");
+            try
+            {
+                Assert.False(manager.fnDownloadBinariesRemote(new NewSiteConfiguration("h7missing", 443), out string strError));
+                Assert.Equal("1 or more assigned Quatefen Products don't have a binary uploaded to FTP.", strError);
+            }
+            finally
+            {
+                TestSupport.fnDelete("Installers/h7missing");
+            }
+        }
+
+        [Fact]
         public void CopyFilesToApplianceFolder_FillsQuatefenConfigForExchangeAndForSmtp()
         {
             NewSiteConfiguration config = fnPrepareApplianceFolder();

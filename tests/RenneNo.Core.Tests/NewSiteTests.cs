@@ -225,7 +225,7 @@ namespace RenneNo.Core.Tests
         public void fnReconfigureSecureSignConfig_AndFnAddValuesToSecureSignConfig_RegisterTheSiteOnce()
         {
             const string strConfig = "C:\\Program Files (x86)\\Quatefen Limited\\Quatefen Secure Sign Service\\SecureSignService.exe.config";
-            const string strFresh = "<configuration>\n  <configSections>\n  </configSections>\n  <appSettings>\n    <add key=\"configuredsites\" value=\"h10other\" />\n  </appSettings>\n</configuration>\n";
+            const string strFresh = "<configuration>\n  <configSections>\n  </configSections>\n  <appSettings>\n    <add key=\"configuredsites\" value=\"h10sitewest\" />\n  </appSettings>\n</configuration>\n";
             // Loads the config, checks the site's section and its declaration are there once, and gives configuredsites.
             Func<XmlDocument, string> fnCheckOnce = xmlConfig =>
             {
@@ -247,7 +247,7 @@ namespace RenneNo.Core.Tests
                 Assert.True(manager.fnReconfigureSecureSignConfig(site, out strError), strError);
                 Assert.True(manager.fnReconfigureSecureSignConfig(site, out strError), strError);
                 XmlDocument xmlConfig = new XmlDocument();
-                Assert.Equal("h10other,h10site", fnCheckOnce(xmlConfig));
+                Assert.Equal("h10sitewest,h10site", fnCheckOnce(xmlConfig));
                 // The section holds the service's site and appliance templates, values encrypted.
                 QuatefenDigitalSignService gdss = new QuatefenDigitalSignService(null);
                 gdss.fnSetSiteName("h10site");
@@ -255,12 +255,12 @@ namespace RenneNo.Core.Tests
                     xmlConfig.SelectNodes("configuration/h10site/add").Cast<XmlElement>().Select(e => e.GetAttribute("key") + "=" + ConfigReader.ConfigReader.DecryptText(e.GetAttribute("value"), "YOUR_CONFIG_ENCRYPTION_KEY")));
                 // The second form finds all three parts written.
                 Assert.True(manager.fnAddValuesToSecureSignConfig(site, out strError), strError);
-                Assert.Equal("h10other,h10site", fnCheckOnce(xmlConfig));
+                Assert.Equal("h10sitewest,h10site", fnCheckOnce(xmlConfig));
 
                 File.WriteAllText(strConfig, strFresh);
                 Assert.True(manager.fnAddValuesToSecureSignConfig(site, out strError), strError);
                 Assert.True(manager.fnAddValuesToSecureSignConfig(site, out strError), strError);
-                Assert.Equal("h10other, h10site", fnCheckOnce(xmlConfig));
+                Assert.Equal("h10sitewest, h10site", fnCheckOnce(xmlConfig));
                 Assert.False(xmlConfig.SelectSingleNode("configuration/h10site").HasChildNodes);
             }
             finally

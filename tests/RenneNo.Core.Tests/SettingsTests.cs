@@ -51,6 +51,40 @@ namespace RenneNo.Core.Tests
         }
 
         [Fact]
+        public void MissingConfigurationGivesTheDefaults()
+        {
+            // A domain of its own, so that its ApplicationConfiguration is read afresh.
+            AppDomain domain = AppDomain.CreateDomain("noconfig", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(fnLoadWithoutConfiguration);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void fnLoadWithoutConfiguration()
+        {
+            string strWorkingFolder = Directory.GetCurrentDirectory();
+            Directory.CreateDirectory("noconfig");
+            Directory.SetCurrentDirectory("noconfig");
+            try
+            {
+                ApplicationConfiguration cfg = ApplicationConfiguration.GetInstance();
+                Assert.Null(cfg.strInstallersPath);
+                Assert.False(cfg.bEnableLogging);
+                LogHelper.fnLogInfo("no configuration");
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(strWorkingFolder);
+                TestSupport.fnDelete("noconfig");
+            }
+        }
+
+        [Fact]
         public void ChangeSkipMongoValueWritesTheEncryptedFile()
         {
             string strShipped = File.ReadAllText(strConfigFile);

@@ -87,7 +87,7 @@ namespace RenneNo.Core.Tests
         [Fact]
         public void SiteVersions_FallsBackToVersionsTxt_AndNeedsTheFourCoreVersions()
         {
-            SiteVersions versions = new SiteVersions("h7txt");
+            SiteVersions versions = new SiteVersions("h7jsontxt");
             Assert.Equal(("3.0.0", "3.0.3", "3.1.0", (string)null), (versions.strManagerVersion, versions.strHybridToolsVersion, versions.strAdAuthVersion, versions.strWorkspaceVersion));
             Assert.True(versions.fnHasCompulsory());
 

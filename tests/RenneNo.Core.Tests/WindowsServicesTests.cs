@@ -220,13 +220,13 @@ namespace RenneNo.Core.Tests
             try
             {
                 QuatefenSite site = fnMakeSite(fnAppSettings(new[] { ("notification_sender_email", "h8@site.example") }));
-                File.WriteAllText(strGDSSConfig, fnAppSettings(new[] { ("configuredsites", "h8other") }));
+                File.WriteAllText(strGDSSConfig, fnAppSettings(new[] { ("configuredsites", "h8sitewest") }));
                 Assert.True(manager.fnCopySettings_GDSS(new List<QuatefenSite> { site }));
                 Assert.True(manager.fnCopySettings_GDSS(new List<QuatefenSite> { site }));
 
                 XmlDocument xml = new XmlDocument();
                 xml.Load(strGDSSConfig);
-                Assert.Equal("h8other,h8site", TestSupport.fnReadAppSettings(strGDSSConfig)["configuredsites"]);
+                Assert.Equal("h8sitewest,h8site", TestSupport.fnReadAppSettings(strGDSSConfig)["configuredsites"]);
                 Assert.Single(xml.SelectNodes("configuration/configSections/section[@name='h8site']"));
                 XmlNodeList sections = xml.SelectNodes("configuration/h8site");
                 Assert.Single(sections);
