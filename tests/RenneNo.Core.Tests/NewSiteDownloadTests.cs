@@ -75,7 +75,7 @@ namespace RenneNo.Core.Tests
                 Assert.True(manager.fnCopyFilesToApplianceFolder(config, out string strError), strError);
 
                 foreach (string strFile in new[] { "corporate_portal_logo.png", "login_logo.png", "secure_sign_logo.png" })
-                    Assert.Equal(File.ReadAllBytes("data/update-server/appliancesetup/templates/" + strFile), File.ReadAllBytes(Path.Combine(strAppliance, strFile.Replace(".png", "").ToUpper())));
+                    Assert.Equal(File.ReadAllBytes("update-server/content/appliancesetup/templates/" + strFile), File.ReadAllBytes(Path.Combine(strAppliance, strFile.Replace(".png", "").ToUpper())));
                 Assert.True(File.Exists(Path.Combine(strAppliance, "Log4Net.config.xml")));
                 XmlNode general = fnLoadSiteConfig(config);
                 Assert.Equal(new[] { "0", "https://mail.h7site.example/EWS/Exchange.asmx", "svc@h7site.example", config.strExchangeSecuredPassword, "" },

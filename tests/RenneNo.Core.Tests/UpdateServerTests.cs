@@ -12,11 +12,11 @@ using Xunit;
 
 namespace RenneNo.Core.Tests
 {
-    /// <summary>Settings, versions and service packages fetched from the update server (data/update-server).</summary>
+    /// <summary>Settings, versions and service packages fetched from the update server (stubs/update-server/content, copied to the output).</summary>
     public class UpdateServerTests
     {
         private const string strServer = "https://updates.vendor.example/appliancesetup/";
-        private const string strServed = "data/update-server/";
+        private const string strServed = "update-server/content/";
 
         [Fact]
         public void DownloadPaths_ReadsEveryUrl()
