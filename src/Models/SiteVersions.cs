@@ -159,14 +159,15 @@ namespace RenneNo.Core.Models
                 string strContents = string.Empty;
                 // The JSON file is tried first. If it is missing or empty, the .txt file at the
                 // same location is used as a fallback.
-                string strVersionsLink = $@"https://updates.vendor.example/applianceupdates/{strSiteName}/versions.json";
+                string strVersionsFolder = $@"https://updates.vendor.example/applianceupdates/{strSiteName}/";
+                string strVersionsLink = strVersionsFolder + "versions.json";
                 strContents = GNetworking.fnReadContentsFromRemoteFile(strVersionsLink, false);
 
                 // If both reads return nothing, the method returns quietly and all versions keep
                 // their previous values.
                 if (string.IsNullOrEmpty(strContents))
                 {
-                    strVersionsLink = $@"https://updates.vendor.example/applianceupdates/{strSiteName}/versions.txt";
+                    strVersionsLink = strVersionsFolder + "versions.txt";
                     strContents = GNetworking.fnReadContentsFromRemoteFile(strVersionsLink, false);
                 }
 
