@@ -461,7 +461,7 @@ namespace RenneNo.Core.Appliance
                             xmlFileToUpdate.Load(strFileToUpdate);
 
                             string strAlreadyConfiguredSites = GXmlWorker.fnReadKeyValueFromXml(xmlFileToUpdate, "configuredsites", strKeyParentToUpdate);
-                            if (!strAlreadyConfiguredSites.Split(',').Select(a => a.Trim()).Contains(site.strSiteName))
+                            if (!strAlreadyConfiguredSites.Split(',').Select(a => a.Trim()).Contains(site.strSiteName.Trim()))
                             {
                                 if (!string.IsNullOrEmpty(strAlreadyConfiguredSites))
                                 {

@@ -238,6 +238,11 @@ namespace RenneNo.Core.Tests
                 // The appliance template's {0} is the site.
                 Assert.Contains(values, v => v.Item2.Contains(@"\h8site\"));
                 Assert.DoesNotContain(values, v => v.Item2.Contains("{0}"));
+
+                // A site that does not exist has no name: it fails before anything is written.
+                string strBefore = File.ReadAllText(strGDSSConfig);
+                Assert.False(manager.fnCopySettings_GDSS(new List<QuatefenSite> { new QuatefenSite("nosuchsite") }));
+                Assert.Equal(strBefore, File.ReadAllText(strGDSSConfig));
             }
             finally
             {
