@@ -249,15 +249,16 @@ namespace RenneNo.Core.Exceptions
         }
 
         /// <summary>
-        /// This stage does not call the lower stages: the certificate, folders and zip are left in
-        /// place, and only the unzipped binaries are deleted.
+        /// Undoes the download, folders and certificate first, then deletes the unzipped binaries.
         /// </summary>
         private bool fnRollBack_UnzipBinariesException()
         {
             try
             {
+                //Rollback lower stages
+                bool result = fnRollBack_DownloadBinariesExcpetion();
                 dynamicMethod = typeof(NewSiteManager).GetMethod("fnDeleteUnzippedBinaries", BindingFlags.NonPublic | BindingFlags.Instance);
-                return ((bool)(dynamicMethod.Invoke(newSiteManager, new object[] { newSiteConfiguration })));
+                return ((bool)(dynamicMethod.Invoke(newSiteManager, new object[] { newSiteConfiguration })) && result);
             }
             catch (Exception e)
             {

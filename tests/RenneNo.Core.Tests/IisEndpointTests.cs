@@ -151,7 +151,8 @@ namespace RenneNo.Core.Tests
                 TestSupport.fnEnsureMachineStore();
                 foreach (string strPackage in arrPackages)
                     Directory.CreateDirectory(fnPackageFolder(strSite, strPackage));
-                NewSiteConfiguration newSiteConfiguration = fnMakeConfiguration(strSite, 443, true);
+                // The rollback reaches the certificate stage, which needs the site's certificate file.
+                NewSiteConfiguration newSiteConfiguration = fnMakeConfiguration(strSite, 443, true, TestSupport.fnMakePfx(strSite + ".pfx", "*.h45.example.org", "h45pfx"));
                 string[] arrNames = fnEndpointNames(strSite);
                 Assert.True(NewSiteManager.GetInstance().fnAddEndpointsToIIS(newSiteConfiguration, out string strError), strError);
 

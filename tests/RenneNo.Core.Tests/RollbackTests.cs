@@ -56,11 +56,10 @@ namespace RenneNo.Core.Tests
                 Assert.False(Directory.Exists(strAppliance) || File.Exists(strZip));
                 Assert.True(File.Exists(strOtherZip) && Directory.Exists(strUnzipped));
 
-                // The unzip stage undoes only itself.
+                // The unzip stage undoes itself and the stages before it.
                 fnLayOut();
                 Assert.True(fnRollback(NewSiteProcessExceptionCode.UnzipBinariesException, site));
-                Assert.False(Directory.Exists(strUnzipped));
-                Assert.True(Directory.Exists(strAppliance) && File.Exists(strZip));
+                Assert.False(Directory.Exists(strUnzipped) || Directory.Exists(strAppliance) || File.Exists(strZip));
 
                 File.WriteAllText(strHosts, "127.0.0.1 localhost");
                 Assert.True(NewSiteManager.GetInstance().fnMakeHostEntry(site, out string strError), strError);
