@@ -28,7 +28,7 @@ namespace System.ServiceProcess
     /// <summary>
     /// A service registered under HKLM\System\CurrentControlSet\Services.
     /// </summary>
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private const string strServicesPath = @"System\CurrentControlSet\Services";
         private const string strStatusValueName = "StandInStatus";
@@ -102,6 +102,11 @@ namespace System.ServiceProcess
                 Thread.Sleep(50);
             }
         }
+
+        /// <summary>
+        /// Releases the service; the stand-in holds no handle.
+        /// </summary>
+        public void Dispose() { }
 
         /// <summary>
         /// The services installed on this machine.
