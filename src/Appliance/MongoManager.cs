@@ -120,8 +120,10 @@ namespace RenneNo.Core.Appliance
             try
             {
                 LogHelper.fnLogInfo(string.Format("Getting Display Name of MongoDB Service installed on the current machine with name - {0}.", strMongoServiceName));
-                ServiceController sc = new ServiceController(strMongoServiceName);
-                return sc.DisplayName;
+                using (ServiceController sc = new ServiceController(strMongoServiceName))
+                {
+                    return sc.DisplayName;
+                }
             }
             catch (Exception e)
             {
@@ -444,7 +446,7 @@ namespace RenneNo.Core.Appliance
             try
             {
                 string commandToRun = "cmd";
-                string strArguments = string.Format(@"/C {0} --config {1} --install --serviceName {2} --serviceDisplayName ""{3}""", "mongod.exe", strPathToConfigurationFile, strMongoServiceName.Replace(" ", "_"), strMongoServiceDisplayName);
+                string strArguments = string.Format(@"/C {0} --config ""{1}"" --install --serviceName {2} --serviceDisplayName ""{3}""", "mongod.exe", strPathToConfigurationFile, strMongoServiceName.Replace(" ", "_"), strMongoServiceDisplayName);
                 string strMongModPath = Path.Combine(strMongoLocalDirectory, "bin");
                 LogHelper.fnLogInfo(string.Format("Installing MongoDB Server as a Windows Service from - {0} with Service Name - {1} and Service Display Name - {2}.", Path.Combine(strMongModPath, "mongod.exe"), strMongoServiceName, strMongoServiceDisplayName));
                 string strResult = GApplianceUtil.fnRunProcess(commandToRun, strArguments, strMongModPath);
@@ -471,10 +473,12 @@ namespace RenneNo.Core.Appliance
             try
             {
                 LogHelper.fnLogInfo(string.Format("Starting MongoDB Service with Service Name - {0}.", strMongoServiceName));
-                ServiceController sc = new ServiceController(strMongoServiceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
-                sc.Start();
-                sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                using (ServiceController sc = new ServiceController(strMongoServiceName))
+                {
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
+                    sc.Start();
+                    sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                }
                 return true;
             }
             catch (Exception exception)
@@ -489,12 +493,14 @@ namespace RenneNo.Core.Appliance
             try
             {
                 LogHelper.fnLogInfo(string.Format("Stopping MongoDB Service with Service Name - {0}.", strMongoServiceName));
-                ServiceController sc = new ServiceController(strMongoServiceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
-                if (sc.Status == ServiceControllerStatus.Running)
+                using (ServiceController sc = new ServiceController(strMongoServiceName))
                 {
-                    sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
+                    if (sc.Status == ServiceControllerStatus.Running)
+                    {
+                        sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    }
                 }
                 return true;
             }
@@ -510,15 +516,17 @@ namespace RenneNo.Core.Appliance
             try
             {
                 LogHelper.fnLogInfo(string.Format("Restarting MongoDB Service with Service Name - {0}.", strMongoServiceName));
-                ServiceController sc = new ServiceController(strMongoServiceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
-                if (sc.Status == ServiceControllerStatus.Running)
+                using (ServiceController sc = new ServiceController(strMongoServiceName))
                 {
-                    sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
+                    if (sc.Status == ServiceControllerStatus.Running)
+                    {
+                        sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
 
-                    sc.Start();
-                    sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                        sc.Start();
+                        sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                    }
                 }
                 return true;
             }
@@ -529,18 +537,20 @@ namespace RenneNo.Core.Appliance
             }
         }
 
-        public ServiceControllerStatus fnGetStatusOfMongoServer(string strMongoServiceName)
+        public ServiceControllerStatus? fnGetStatusOfMongoServer(string strMongoServiceName)
         {
             try
             {
                 LogHelper.fnLogInfo(string.Format("Returning Status of MongoDB Service with Service Name - {0}.", strMongoServiceName));
-                ServiceController sc = new ServiceController(strMongoServiceName);
-                return sc.Status;
+                using (ServiceController sc = new ServiceController(strMongoServiceName))
+                {
+                    return sc.Status;
+                }
             }
             catch(Exception exception)
             {
                 LogHelper.fnLogException(string.Format("{0}.{1}", MethodBase.GetCurrentMethod().DeclaringType.ToString(), MethodBase.GetCurrentMethod().Name), exception);
-                return ServiceControllerStatus.Running;
+                return null;
             }
         }
 

@@ -165,6 +165,7 @@ namespace RenneNo.Core.Tests
                 Assert.Equal(Stopped, mongo.fnGetStatusOfMongoServer(strName));
 
                 fnUnregister(strName);
+                Assert.Null(mongo.fnGetStatusOfMongoServer(strName));
                 Assert.Null(mongo.fnGetDisplayNameOfMongoService(strName));
                 Assert.Null(mongo.fnGetBinPathOfMongoService(strName));
                 Assert.False(mongo.fnStartMongoService(strName));
