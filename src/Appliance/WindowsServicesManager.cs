@@ -362,11 +362,11 @@ namespace RenneNo.Core.Appliance
                 {
                     case strGHSName:
                         strDirToCompress = "C:\\Program Files (x86)\\Quatefen Limited\\Quatefen Hybrid Service";
-                        strBackupFileName = string.Format("Quatefen_Hybrid_Service_{0}.zip", DateTime.Now.ToString("yyyy_MM_dd_hh_mm_ss"));
+                        strBackupFileName = string.Format("Quatefen_Hybrid_Service_{0}.zip", DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"));
                         break;
                     case strGDSSName:
                         strDirToCompress = "C:\\Program Files (x86)\\Quatefen Limited\\QuatefenDigitalSignServiceHybrid\\";
-                        strBackupFileName = string.Format("Quatefen_Secure_Sign_Service_{0}.zip", DateTime.Now.ToString("yyyy_MM_dd_hh_mm_ss"));
+                        strBackupFileName = string.Format("Quatefen_Secure_Sign_Service_{0}.zip", DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"));
                         break;
                 }
 
@@ -677,7 +677,7 @@ namespace RenneNo.Core.Appliance
                     case strGHSName:
                         if (string.IsNullOrEmpty(strVersionToInstall))
                         {
-                            strDownloadPath = DownloadPaths.GetInstance().ghsVersions.OrderByDescending(v => v.strVersion).FirstOrDefault().strUrl;
+                            strDownloadPath = DownloadPaths.GetInstance().ghsVersions.OrderByDescending(v => new System.Version(v.strVersion)).FirstOrDefault().strUrl;
                         }
                         else
                         {
@@ -688,7 +688,7 @@ namespace RenneNo.Core.Appliance
                             catch (Exception ex)
                             {
                                 LogHelper.fnLogException(string.Format("{0}.{1}", MethodBase.GetCurrentMethod().DeclaringType.ToString(), MethodBase.GetCurrentMethod().Name), ex);
-                                strDownloadPath = DownloadPaths.GetInstance().ghsVersions.OrderByDescending(v => v.strVersion).FirstOrDefault().strUrl;
+                                strDownloadPath = DownloadPaths.GetInstance().ghsVersions.OrderByDescending(v => new System.Version(v.strVersion)).FirstOrDefault().strUrl;
                             }
                         }
                         strGHSZipName = strDownloadPath.Split('/').Last();
@@ -696,7 +696,7 @@ namespace RenneNo.Core.Appliance
                     case strGDSSName:
                         if (string.IsNullOrEmpty(strVersionToInstall))
                         {
-                            strDownloadPath = DownloadPaths.GetInstance().gdssVersions.OrderByDescending(v => v.strVersion).FirstOrDefault().strUrl;
+                            strDownloadPath = DownloadPaths.GetInstance().gdssVersions.OrderByDescending(v => new System.Version(v.strVersion)).FirstOrDefault().strUrl;
                         }
                         else
                         {
@@ -707,7 +707,7 @@ namespace RenneNo.Core.Appliance
                             catch (Exception ex)
                             {
                                 LogHelper.fnLogException(string.Format("{0}.{1}", MethodBase.GetCurrentMethod().DeclaringType.ToString(), MethodBase.GetCurrentMethod().Name), ex);
-                                strDownloadPath = DownloadPaths.GetInstance().gdssVersions.OrderByDescending(v => v.strVersion).FirstOrDefault().strUrl;
+                                strDownloadPath = DownloadPaths.GetInstance().gdssVersions.OrderByDescending(v => new System.Version(v.strVersion)).FirstOrDefault().strUrl;
                             }
                         }
                         strGDSSZipName = strDownloadPath.Split('/').Last();
@@ -833,10 +833,14 @@ namespace RenneNo.Core.Appliance
                         throw new Exception(strOutputForProcessInstallService);
 
                 }
-                else
+                else if (isGivenServiceInstalled(strServiceName))
                 {
                     LogHelper.fnLogInfo(string.Format("Installing Service {0} - Already exists.", strServiceName));
                     return true;
+                }
+                else
+                {
+                    throw new Exception(string.Format("Couldn't find {0}.", strInstallFrom));
                 }
             }
             catch (Exception ex)
@@ -962,8 +966,10 @@ namespace RenneNo.Core.Appliance
         private ServiceControllerStatus fnGetStatusOfService(string strServiceName)
         {
             LogHelper.fnLogInfo(string.Format("Getting status of Service with Service Name - {0}.", strServiceName));
-            ServiceController serviceController = new ServiceController(strServiceName);
-            return serviceController.Status;
+            using (ServiceController serviceController = new ServiceController(strServiceName))
+            {
+                return serviceController.Status;
+            }
         }
 
         private bool fnStartGivenService(string strServiceName)
@@ -971,12 +977,14 @@ namespace RenneNo.Core.Appliance
             try
             {
                 LogHelper.fnLogInfo(string.Format("Starting Service with Service Name - {0}.", strServiceName));
-                ServiceController serviceController = new ServiceController(strServiceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
-                if (serviceController.Status != ServiceControllerStatus.Running)
+                using (ServiceController serviceController = new ServiceController(strServiceName))
                 {
-                    serviceController.Start();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
+                    if (serviceController.Status != ServiceControllerStatus.Running)
+                    {
+                        serviceController.Start();
+                        serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                    }
                 }
                 return true;
             }
@@ -992,12 +1000,14 @@ namespace RenneNo.Core.Appliance
             try
             {
                 LogHelper.fnLogInfo(string.Format("Stopping Service with Service Name - {0}.", strServiceName));
-                ServiceController serviceController = new ServiceController(strServiceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
-                if (serviceController.Status == ServiceControllerStatus.Running)
+                using (ServiceController serviceController = new ServiceController(strServiceName))
                 {
-                    serviceController.Stop();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
+                    if (serviceController.Status == ServiceControllerStatus.Running)
+                    {
+                        serviceController.Stop();
+                        serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    }
                 }
                 return true;
             }
@@ -1013,14 +1023,16 @@ namespace RenneNo.Core.Appliance
             try
             {
                 LogHelper.fnLogInfo(string.Format("Restarting Service with Service Name - {0}.", strServiceName));
-                ServiceController serviceController = new ServiceController(strServiceName);
-                TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
-                if (serviceController.Status == ServiceControllerStatus.Running)
+                using (ServiceController serviceController = new ServiceController(strServiceName))
                 {
-                    serviceController.Stop();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                    serviceController.Start();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
+                    if (serviceController.Status == ServiceControllerStatus.Running)
+                    {
+                        serviceController.Stop();
+                        serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                        serviceController.Start();
+                        serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                    }
                 }
                 return true;
             }
@@ -1046,11 +1058,11 @@ namespace RenneNo.Core.Appliance
                 {
                     case strGHSName:
                         strPathForVersionCheck = "C:\\Program Files (x86)\\Quatefen Limited\\Quatefen Hybrid Service\\QuatefenHybridService.exe";
-                        latestUpdateAvailable = DownloadPaths.GetInstance().ghsVersions.OrderByDescending(v => v.strVersion).FirstOrDefault();
+                        latestUpdateAvailable = DownloadPaths.GetInstance().ghsVersions.OrderByDescending(v => new System.Version(v.strVersion)).FirstOrDefault();
                         break;
                     case strGDSSName:
                         strPathForVersionCheck = "C:\\Program Files (x86)\\Quatefen Limited\\QuatefenDigitalSignServiceHybrid\\SecureSignService.exe";
-                        latestUpdateAvailable = DownloadPaths.GetInstance().gdssVersions.OrderByDescending(v => v.strVersion).FirstOrDefault();
+                        latestUpdateAvailable = DownloadPaths.GetInstance().gdssVersions.OrderByDescending(v => new System.Version(v.strVersion)).FirstOrDefault();
                         break;
                 }
 

@@ -125,6 +125,8 @@ namespace RenneNo.Core.Tests
                 Assert.True(manager.fnInstallGHS());
 
                 fnUnregister(WindowsServicesManager.strGHSName);
+                // Not installed and no program to install: nothing is installed.
+                Assert.False(manager.fnInstallGHS());
                 File.WriteAllText(strExe, "exe");
                 // Not installed and the program is there: SC CREATE needs cmd, which is missing here.
                 Assert.False(manager.fnInstallGHS());

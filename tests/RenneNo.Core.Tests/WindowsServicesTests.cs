@@ -101,6 +101,35 @@ namespace RenneNo.Core.Tests
         }
 
         [Fact]
+        public void UpdateableAndDownload_TakeTheHighestVersion()
+        {
+            // 10.0.0 comes before 2.0.0 as text; its package here is GDSS's, to tell the downloads apart.
+            List<Models.Version> lstVersions = DownloadPaths.GetInstance().ghsVersions;
+            string strUrl = DownloadPaths.GetInstance().gdssVersions[0].strUrl, strZip = fnInstallers(strUrl.Split('/').Last()), strExe = strGHS + @"\QuatefenHybridService.exe";
+            lstVersions.Add(new Models.Version("10.0.0", strUrl));
+            try
+            {
+                TestSupport.fnDelete(strZip);
+                // A program whose file version is 1.0.0.0.
+                File.Copy("ServiceManager.StandIn.dll", strExe, true);
+                Assert.True(manager.fnIsGHSUpdateable(out _, out string strUpdateVersion));
+                Assert.Equal("10.0.0", strUpdateVersion);
+                using (var downloaded = new ManualResetEventSlim())
+                {
+                    Assert.True(manager.fnDownloadGHS(null, (s, e) => downloaded.Set()));
+                    Assert.True(downloaded.Wait(30000));
+                }
+                Assert.True(File.Exists(strZip));
+            }
+            finally
+            {
+                lstVersions.RemoveAt(lstVersions.Count - 1);
+                TestSupport.fnDelete(strExe);
+                TestSupport.fnDelete(strZip);
+            }
+        }
+
+        [Fact]
         public void Verify_NeedsEveryListedFile()
         {
             foreach (var (strFolder, lstFiles, fnVerify) in new[] {
