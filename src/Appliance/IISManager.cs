@@ -229,9 +229,12 @@ namespace RenneNo.Core.Appliance
         {
             try
             {
-                ServiceControllerStatus eRetVal = new ServiceController(strServiceName).Status;
-                LogHelper.fnLogInfo("Status of IIS is - " + eRetVal.ToString());
-                return eRetVal;
+                using (var sc = new ServiceController(strServiceName))
+                {
+                    ServiceControllerStatus eRetVal = sc.Status;
+                    LogHelper.fnLogInfo("Status of IIS is - " + eRetVal.ToString());
+                    return eRetVal;
+                }
             }
             catch (Exception ex)
             {
@@ -265,11 +268,13 @@ namespace RenneNo.Core.Appliance
                 {
                     TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
 
-                    var sc = new ServiceController(strServiceName);
-                    sc.Start();
-                    // WaitForStatus throws after 10 seconds if Running is not reached; the catch
-                    // turns that into false, though the service may still come up later.
-                    sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                    using (var sc = new ServiceController(strServiceName))
+                    {
+                        sc.Start();
+                        // WaitForStatus throws after 10 seconds if Running is not reached; the catch
+                        // turns that into false, though the service may still come up later.
+                        sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                    }
                 }
 
                 return true;
@@ -302,9 +307,11 @@ namespace RenneNo.Core.Appliance
                 {
                     TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
 
-                    var sc = new ServiceController(strServiceName);
-                    sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    using (var sc = new ServiceController(strServiceName))
+                    {
+                        sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    }
                 }
 
                 return true;
@@ -329,15 +336,20 @@ namespace RenneNo.Core.Appliance
 
                 TimeSpan timeout = TimeSpan.FromMilliseconds(10000);
 
-                var sc = new ServiceController(strServiceName);
-                // Stop throws if the service is already stopped, so this method then returns false
-                // without starting it.
-                sc.Stop();
-                sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                // Start is issued only after Stopped is confirmed; starting while a stop is
-                // pending would throw.
-                sc.Start();
-                sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                using (var sc = new ServiceController(strServiceName))
+                {
+                    // Stop throws if the service is already stopped, so a stopped service is only
+                    // started.
+                    if (sc.Status != ServiceControllerStatus.Stopped)
+                    {
+                        sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    }
+                    // Start is issued only after Stopped is confirmed; starting while a stop is
+                    // pending would throw.
+                    sc.Start();
+                    sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                }
 
                 return true;
             }

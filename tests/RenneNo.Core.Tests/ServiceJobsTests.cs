@@ -41,8 +41,9 @@ namespace RenneNo.Core.Tests
                 fnRegister("W3SVC");
                 Assert.Equal(Stopped, iis.fnGetStatusOfIIS());
                 Assert.True(iis.fnStopIIS());
-                // Restart stops first, which a stopped service refuses.
-                Assert.False(iis.fnRestartIIS());
+                // Restart starts a stopped service.
+                Assert.True(iis.fnRestartIIS());
+                Assert.Equal(Running, iis.fnGetStatusOfIIS());
                 Assert.True(iis.fnStartIIS());
                 Assert.True(iis.fnStartIIS());
                 Assert.True(iis.fnRestartIIS());
