@@ -146,18 +146,28 @@ namespace RenneNo.Core.Appliance
                     string strToBeUninstalled2 = "Microsoft Visual C++ 2010  x64 Redistributable - 10.0.30319";
                     // This query enumerates every installed Windows Installer product, so it can
                     // be slow on a machine with many packages.
-                    ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT * FROM Win32_Product");
-                    foreach (ManagementObject obj in query.Get())
+                    using (ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT * FROM Win32_Product"))
+                    using (ManagementObjectCollection products = query.Get())
                     {
-                        string strInstalledSoftware = obj["Name"].ToString();
-                        // The match is an exact string comparison, including the double space
-                        // after "2010"; any product whose name differs by a single character is
-                        // left installed.
-                        if (strInstalledSoftware == strToBeUninstalled1 || strInstalledSoftware == strToBeUninstalled2)
+                        foreach (ManagementObject obj in products)
                         {
-                            // The return value of Uninstall is not checked, so a failed removal is
-                            // neither logged nor retried.
-                            var result = obj.InvokeMethod("Uninstall", null);
+                            using (obj)
+                            {
+                                string strInstalledSoftware = obj["Name"].ToString();
+                                // The match is an exact string comparison, including the double space
+                                // after "2010"; any product whose name differs by a single character is
+                                // left installed.
+                                if (strInstalledSoftware == strToBeUninstalled1 || strInstalledSoftware == strToBeUninstalled2)
+                                {
+                                    // A failed removal (a return value other than 0) is logged, not
+                                    // retried.
+                                    var result = obj.InvokeMethod("Uninstall", null);
+                                    if (Convert.ToUInt32(result) != 0)
+                                    {
+                                        LogHelper.fnLogInfo($"Uninstalling '{strInstalledSoftware}' failed with return value {result}.");
+                                    }
+                                }
+                            }
                         }
                     }
                 }
@@ -165,7 +175,7 @@ namespace RenneNo.Core.Appliance
                 // and 5 are never uninstalled by this method.
                 if (isGivenRuntimeInstalled(strRegistryPath_3))
                 {
-                    string path = Path.Combine(ApplicationConfiguration.GetInstance().strInstallersPath, "vcredist_x86.exe");
+                    string path = Path.Combine(ApplicationConfiguration.GetInstance().strInstallersPath, "3_vcredist_x86.exe");
                     string strCommandText = "/uninstall /quiet";
                     // Run through "cmd /C" with the quoted installer path, so a path containing
                     // spaces still reaches the installer as one argument; the working directory is
