@@ -41,8 +41,9 @@ namespace RenneNo.Core.Tests
                 fnRegister("W3SVC");
                 Assert.Equal(Stopped, iis.fnGetStatusOfIIS());
                 Assert.True(iis.fnStopIIS());
-                // Restart stops first, which a stopped service refuses.
-                Assert.False(iis.fnRestartIIS());
+                // Restart starts a stopped service.
+                Assert.True(iis.fnRestartIIS());
+                Assert.Equal(Running, iis.fnGetStatusOfIIS());
                 Assert.True(iis.fnStartIIS());
                 Assert.True(iis.fnStartIIS());
                 Assert.True(iis.fnRestartIIS());
@@ -125,6 +126,8 @@ namespace RenneNo.Core.Tests
                 Assert.True(manager.fnInstallGHS());
 
                 fnUnregister(WindowsServicesManager.strGHSName);
+                // Not installed and no program to install: nothing is installed.
+                Assert.False(manager.fnInstallGHS());
                 File.WriteAllText(strExe, "exe");
                 // Not installed and the program is there: SC CREATE needs cmd, which is missing here.
                 Assert.False(manager.fnInstallGHS());
@@ -165,6 +168,7 @@ namespace RenneNo.Core.Tests
                 Assert.Equal(Stopped, mongo.fnGetStatusOfMongoServer(strName));
 
                 fnUnregister(strName);
+                Assert.Null(mongo.fnGetStatusOfMongoServer(strName));
                 Assert.Null(mongo.fnGetDisplayNameOfMongoService(strName));
                 Assert.Null(mongo.fnGetBinPathOfMongoService(strName));
                 Assert.False(mongo.fnStartMongoService(strName));
