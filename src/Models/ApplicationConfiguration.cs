@@ -39,6 +39,12 @@ namespace RenneNo.Core.Models
         public bool bSkipMongo { get; private set; }
 
         /// <summary>
+        /// Set once the file has been read, decrypted and parsed; a failed load keeps it false, so
+        /// its defaults are never saved over the file.
+        /// </summary>
+        private bool bIsLoaded;
+
+        /// <summary>
         /// Parameterless constructor used by JsonConvert when it deserializes the decrypted
         /// contents into a temporary instance.
         /// </summary>
@@ -82,6 +88,7 @@ namespace RenneNo.Core.Models
                 bSkipMongo = applicationConfiguration.bSkipMongo;
 
                 applicationConfiguration = null;
+                bIsLoaded = true;
 
                 // Runs only after a successful load; if loading throws, the folders are never
                 // created.
@@ -101,8 +108,9 @@ namespace RenneNo.Core.Models
         private static readonly Lazy<ApplicationConfiguration> applicationConfiguration = new Lazy<ApplicationConfiguration>(() => new ApplicationConfiguration("Application_Configuration.txt"));
 
         /// <summary>
-        /// Writes to disk only when the value changes; the whole object is serialized and
-        /// re-encrypted into the same relative file.
+        /// Writes to disk only when the value changes and the file was loaded; the whole object is
+        /// serialized and re-encrypted into the same relative file. After a failed load the value
+        /// changes in memory only, and the failure is logged.
         /// </summary>
         public void fnChangeSkipMongoValue(bool bValue)
         {
@@ -111,6 +119,8 @@ namespace RenneNo.Core.Models
                 if (this.bSkipMongo != bValue)
                 {
                     this.bSkipMongo = bValue;
+                    if (!bIsLoaded)
+                        throw new Exception("Application configuration was not loaded, so its file is not overwritten.");
                     // Serializes the current in-memory state, so a logging flag changed by
                     // fnToggleLogFlag is also saved here.
                     String strFileContents = JsonConvert.SerializeObject(this);

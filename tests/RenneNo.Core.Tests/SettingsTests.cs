@@ -76,6 +76,10 @@ namespace RenneNo.Core.Tests
                 Assert.Null(cfg.strInstallersPath);
                 Assert.False(cfg.bEnableLogging);
                 LogHelper.fnLogInfo("no configuration");
+                // A change after the failed load is kept in memory, and no file of defaults is written.
+                cfg.fnChangeSkipMongoValue(true);
+                Assert.True(cfg.bSkipMongo);
+                Assert.False(File.Exists(strConfigFile));
             }
             finally
             {
