@@ -4,7 +4,8 @@ namespace RenneNo.Core.Configuration
 {
     /// <summary>
     /// Holds the XML schemas, as string constants, that configuration files are checked against.
-    /// Each schema uses ElementType and element declarations with the dt datatypes namespace.
+    /// Each schema is an XDR schema (urn:schemas-microsoft-com:xml-data), with ElementType and
+    /// element declarations and the dt datatypes namespace.
     /// Element names must match the setting keys exactly, including case.
     /// </summary>
     public class ConfigXMLSchemas
@@ -14,7 +15,7 @@ namespace RenneNo.Core.Configuration
         /// Appliance element. Closed models and element-only content mean that any element not
         /// listed makes the file invalid.
         /// </summary>
-        public static readonly string ApplianceRootXMLSchema = "<Schema xmlns=\"http://www.w3.org/2001/XMLSchema\" xmlns:dt=\"urn:schemas-microsoft-com:datatypes\">" +
+        public static readonly string ApplianceRootXMLSchema = "<Schema xmlns=\"urn:schemas-microsoft-com:xml-data\" xmlns:dt=\"urn:schemas-microsoft-com:datatypes\">" +
                      "<ElementType name=\"config\" model=\"closed\" content=\"eltOnly\">" +
                         "<element type=\"Appliance\" minOccurs=\"1\" maxOccurs=\"1\"/>" +
                      "</ElementType>" +
@@ -60,7 +61,7 @@ namespace RenneNo.Core.Configuration
         /// Schema for the per-site Settings file. Its six keys are the same as the JsonProperty
         /// names in TemplateSite_GDSS, so a key renamed in one place must be renamed in the other.
         /// </summary>
-        public static readonly string ApplianceSetupCommonXMLSchema = "<Schema xmlns=\"http://www.w3.org/2001/XMLSchema\" xmlns:dt=\"urn:schemas-microsoft-com:datatypes\">" +
+        public static readonly string ApplianceSetupCommonXMLSchema = "<Schema xmlns=\"urn:schemas-microsoft-com:xml-data\" xmlns:dt=\"urn:schemas-microsoft-com:datatypes\">" +
                      "<ElementType name=\"Settings\" model=\"closed\" content=\"eltOnly\">" +
                         "<element type=\"logfilepath\" minOccurs=\"1\" maxOccurs=\"1\"/>" +
                         "<element type=\"temporaryworkfolder\" minOccurs=\"1\" maxOccurs=\"1\"/>" +
@@ -82,7 +83,7 @@ namespace RenneNo.Core.Configuration
         /// in TemplateCommon_GHS, including the mixed case of temporaryWorkFolder and
         /// applianceRootfolder. All seven are required.
         /// </summary>
-        public static readonly string ApplianceSetupCommonXMLSchema_GHS = "<Schema xmlns=\"http://www.w3.org/2001/XMLSchema\" xmlns:dt=\"urn:schemas-microsoft-com:datatypes\">" +
+        public static readonly string ApplianceSetupCommonXMLSchema_GHS = "<Schema xmlns=\"urn:schemas-microsoft-com:xml-data\" xmlns:dt=\"urn:schemas-microsoft-com:datatypes\">" +
             "<ElementType name=\"Settings\" model=\"closed\" content=\"eltOnly\">" +
                "<element type=\"logfilepath\" minOccurs=\"1\" maxOccurs=\"1\"/>" +
                "<element type=\"temporaryWorkFolder\" minOccurs=\"1\" maxOccurs=\"1\"/>" +
@@ -107,7 +108,7 @@ namespace RenneNo.Core.Configuration
         /// in TemplateCommon_GDSS. Only gwpserviceurl, secure_url and asmxForGWPSecureService are
         /// optional.
         /// </summary>
-        public static readonly string ApplianceSetupCommonXMLSchema_GDSS = "<Schema xmlns=\"http://www.w3.org/2001/XMLSchema\" xmlns:dt=\"urn:schemas-microsoft-com:datatypes\">" +
+        public static readonly string ApplianceSetupCommonXMLSchema_GDSS = "<Schema xmlns=\"urn:schemas-microsoft-com:xml-data\" xmlns:dt=\"urn:schemas-microsoft-com:datatypes\">" +
                      "<ElementType name=\"Settings\" model=\"closed\" content=\"eltOnly\">" +
                         "<element type=\"gwpserviceurl\" minOccurs=\"0\" maxOccurs=\"1\"/>" +
                         "<element type=\"logfilepath\" minOccurs=\"1\" maxOccurs=\"1\"/>" +

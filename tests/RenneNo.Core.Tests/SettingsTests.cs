@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
+using System.Xml.Schema;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NLog;
 using RenneNo.Core.Appliance;
+using RenneNo.Core.Configuration;
 using RenneNo.Core.Logging;
 using RenneNo.Core.Models;
 using RenneNo.Core.Sites;
@@ -86,6 +89,28 @@ namespace RenneNo.Core.Tests
                 Directory.SetCurrentDirectory(strWorkingFolder);
                 TestSupport.fnDelete("noconfig");
             }
+        }
+
+        [Fact]
+        public void ConfigXMLSchemasLoadAndValidate()
+        {
+            foreach (string strSchema in new[] { ConfigXMLSchemas.ApplianceRootXMLSchema, ConfigXMLSchemas.ApplianceSetupCommonXMLSchema,
+                ConfigXMLSchemas.ApplianceSetupCommonXMLSchema_GHS, ConfigXMLSchemas.ApplianceSetupCommonXMLSchema_GDSS })
+                new XmlSchemaCollection().Add("", new XmlTextReader(new StringReader(strSchema)));
+
+            string[] arrKeys = { "logfilepath", "temporaryworkfolder", "maildatafolder", "appliancefolder", "corporateadminfolder", "individualfolder" };
+            Func<int, int> fnErrors = iKeys =>
+            {
+                XmlValidatingReader reader = new XmlValidatingReader(new XmlTextReader(new StringReader(
+                    "<Settings>" + string.Concat(arrKeys.Take(iKeys).Select(k => $"<{k}>C:\\x</{k}>")) + "</Settings>"))) { ValidationType = ValidationType.XDR };
+                reader.Schemas.Add("", new XmlTextReader(new StringReader(ConfigXMLSchemas.ApplianceSetupCommonXMLSchema)));
+                int iErrors = 0;
+                reader.ValidationEventHandler += (o, e) => iErrors++;
+                while (reader.Read()) { }
+                return iErrors;
+            };
+            Assert.Equal(0, fnErrors(6));
+            Assert.NotEqual(0, fnErrors(5));
         }
 
         [Fact]
