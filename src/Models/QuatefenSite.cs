@@ -156,10 +156,10 @@ namespace RenneNo.Core.Models
                         if (endpointForSiteDomain != null)
                         {
                             // Expects a registered site name with at least three dot-separated
-                            // parts; "app.example.com" gives domain "example.com", and fewer parts
-                            // throw and are logged.
+                            // parts; the domain is every part after the first, so "app.example.com"
+                            // gives "example.com", and fewer parts throw and are logged.
                             string[] arrSiteNameAssigned = endpointForSiteDomain.strSiteName.Split('.');
-                            strDomainName = String.Join(".", arrSiteNameAssigned[1], arrSiteNameAssigned[2]);
+                            strDomainName = String.Join(".", arrSiteNameAssigned, 1, Math.Max(2, arrSiteNameAssigned.Length - 1));
                         }
                     }
 
@@ -188,20 +188,20 @@ namespace RenneNo.Core.Models
                 {
                     bHasCertificate = siteManager.certificate.bHasCertificate && siteGWA.certificate.bHasCertificate
                         && siteGWPHybrid.certificate.bHasCertificate && siteHybridTools.certificate.bHasCertificate;
-                    // Expired is true only when every counted endpoint has expired; one valid
-                    // certificate makes the whole site read as not expired.
-                    bHasExpired = siteManager.certificate.bHasExpired && siteGWA.certificate.bHasExpired
-                        && siteGWPHybrid.certificate.bHasExpired && siteHybridTools.certificate.bHasExpired;
+                    // Expired is true when any counted endpoint has expired; one expired
+                    // certificate makes the whole site read as expired.
+                    bHasExpired = siteManager.certificate.bHasExpired || siteGWA.certificate.bHasExpired
+                        || siteGWPHybrid.certificate.bHasExpired || siteHybridTools.certificate.bHasExpired;
                 }
                 if (siteWorkspace != null)
                 {
                     bHasCertificate = bHasCertificate && siteWorkspace.certificate.bHasCertificate;
-                    bHasExpired = bHasExpired && siteWorkspace.certificate.bHasExpired;
+                    bHasExpired = bHasExpired || siteWorkspace.certificate.bHasExpired;
                 }
                 if (siteAdAuth != null)
                 {
                     bHasCertificate = bHasCertificate && siteAdAuth.certificate.bHasCertificate;
-                    bHasExpired = bHasExpired && siteAdAuth.certificate.bHasExpired;
+                    bHasExpired = bHasExpired || siteAdAuth.certificate.bHasExpired;
                 }
             }
             catch(Exception e)

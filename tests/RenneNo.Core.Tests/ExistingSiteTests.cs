@@ -107,6 +107,11 @@ namespace RenneNo.Core.Tests
             site.fnUpdateSiteVersions();
             Assert.Equal(FileVersionInfo.GetVersionInfo(strJsonDll).FileVersion, site.siteManager.strVersion);
             Assert.Equal(strCoreVersion, site.siteGWA.strVersion);
+
+            // One certificate expired among valid ones: the site reads as expired.
+            site.siteManager.certificate.setCertificateExpiryDate(DateTime.Now.AddDays(-1));
+            site.fnSiteHasValidCertificate(out bHasCertificate, out bHasExpired);
+            Assert.True(bHasExpired);
         }
 
         [Fact]
@@ -140,7 +145,7 @@ namespace RenneNo.Core.Tests
             Assert.False(site.siteHybridTools.certificate.bHasCertificate);
             site.fnSiteHasValidCertificate(out bool bHasCertificate, out bool bHasExpired);
             Assert.False(bHasCertificate);
-            Assert.False(bHasExpired);
+            Assert.True(bHasExpired);
             Assert.Equal("", site.fnGetValueUsingKeyName("collabserver_url"));
         }
 
