@@ -46,6 +46,11 @@ namespace RenneNo.Core.Models
                 gwpHybrid = new EndpointResult();
                 hybridTools = new EndpointResult();
 
+                // Set before the folder listings below, which can throw on an unreadable subfolder.
+                missingPermissions = new List<MissingPermission>();
+
+                quatefenConfigResult = new QuatefenConfigResult();
+
                 // The site name is joined directly to a fixed IIS content root, so it must be a
                 // valid folder name.
                 String strPathOfVirtualHosts = @"C:\inetpub\VirtualHosts\" + strSiteName;
@@ -59,10 +64,6 @@ namespace RenneNo.Core.Models
                 strPathOfWorkspace = Path.Combine(strPathOfVirtualHosts, "quatefen_adauth");
                 if (Directory.Exists(strPathOfWorkspace) && Directory.EnumerateFiles(strPathOfWorkspace, "*.*", SearchOption.AllDirectories).Count() > 0)
                     adauth = new EndpointResult();
-
-                missingPermissions = new List<MissingPermission>();
-
-                quatefenConfigResult = new QuatefenConfigResult();
             }
             catch (Exception ex)
             {

@@ -33,11 +33,13 @@ namespace RenneNo.Core.Models
                 }
                 else
                 {
+                    // The path is only stored when the folder exists; otherwise it stays null. It
+                    // is stored before the size is summed, so an unreadable subfolder leaves only
+                    // the disk space unset.
+                    this.strPhysicalPath = strPhysicalPath;
                     // Sums every file in all subfolders and divides by 1048576 with integer
                     // division, so 3.9 MB shows as "3" and anything under 1 MB as "0".
                     strDiskSpace = ((Directory.GetFiles(strPhysicalPath, "*", SearchOption.AllDirectories).Sum(t => (new FileInfo(t).Length))) / (1024 * 1024)).ToString();
-                    // The path is only stored when the folder exists; otherwise it stays null.
-                    this.strPhysicalPath = strPhysicalPath;
                 }
 
             }
