@@ -35,7 +35,7 @@ namespace RenneNo.Core.Models
         public Dictionary<string, string> templateAppliance { get; private set; }
 
         /// <summary>
-        /// Constructor
+        /// Constructor; a configuration that cannot be fetched or read is logged and thrown on.
         /// </summary>
         /// <param name="site"></param>
         public QuatefenDigitalSignService(QuatefenSite site = null)
@@ -125,6 +125,7 @@ namespace RenneNo.Core.Models
             catch (Exception ex)
             {
                 LogHelper.fnLogException($"{MethodBase.GetCurrentMethod().DeclaringType.ToString()}.{MethodBase.GetCurrentMethod().Name}", ex);
+                throw;
             }
         }
 

@@ -30,7 +30,7 @@ namespace RenneNo.Core.Models
         public Dictionary<string, string> templateSite { get; private set; }
 
         /// <summary>
-        /// Constructor
+        /// Constructor; a configuration that cannot be fetched or read is logged and thrown on.
         /// </summary>
         /// <param name="strSiteName"></param>
         public QuatefenHybridService(string strSiteName = "")
@@ -100,6 +100,7 @@ namespace RenneNo.Core.Models
             catch (Exception ex)
             {
                 LogHelper.fnLogException($"{MethodBase.GetCurrentMethod().DeclaringType.ToString()}.{MethodBase.GetCurrentMethod().Name}", ex);
+                throw;
             }
         }
 
@@ -133,8 +134,11 @@ namespace RenneNo.Core.Models
             try
             {
                 List<string> listApplianceKeys = new List<string>();
-                listApplianceKeys.AddRange(templateSite.Keys.Where(k => templateSite[k].Equals("TAKE_FROM_APPLIANCE")));
-                listApplianceKeys.AddRange(templateCommon.Keys.Where(k => templateCommon[k].Equals("TAKE_FROM_APPLIANCE")));
+                // A section that was empty in the configuration leaves its dictionary null.
+                if (templateSite != null)
+                    listApplianceKeys.AddRange(templateSite.Keys.Where(k => templateSite[k].Equals("TAKE_FROM_APPLIANCE")));
+                if (templateCommon != null)
+                    listApplianceKeys.AddRange(templateCommon.Keys.Where(k => templateCommon[k].Equals("TAKE_FROM_APPLIANCE")));
                 return listApplianceKeys;
             }
             catch(Exception ex)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 
@@ -60,6 +61,17 @@ namespace RenneNo.Core.Tests
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.Load(strPath);
             return xmlDocument.SelectNodes("configuration/appSettings/add").Cast<XmlElement>().ToDictionary(e => e.GetAttribute("key"), e => e.GetAttribute("value"));
+        }
+
+        /// <summary>
+        /// Runs an action while the update server can't be reached (through a proxy on a closed port).
+        /// </summary>
+        public static void fnWithoutUpdateServer(Action action)
+        {
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+            try { action(); }
+            finally { WebRequest.DefaultWebProxy = proxy; }
         }
 
         /// <summary>

@@ -113,6 +113,8 @@ namespace RenneNo.Core.Tests
                     Assert.NotEmpty(lstFiles);
                     lstFiles.ForEach(strFile => File.WriteAllText(Path.Combine(strFolder, strFile), ""));
                     Assert.True(fnVerify());
+                    // A list that can't be fetched verifies nothing.
+                    TestSupport.fnWithoutUpdateServer(() => Assert.False(fnVerify()));
                     File.Delete(Path.Combine(strFolder, lstFiles.Last()));
                     Assert.False(fnVerify());
                 }
