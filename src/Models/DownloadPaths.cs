@@ -47,8 +47,8 @@ namespace RenneNo.Core.Models
         { }
 
         /// <summary>
-        /// On a network or parse failure the error is logged and every property stays null, so
-        /// callers must handle null URLs and lists.
+        /// On a network or parse failure the error is logged and thrown on, so no instance with
+        /// null URLs and lists is kept.
         /// </summary>
         private DownloadPaths(string strUrlOfFile)
         {
@@ -78,14 +78,15 @@ namespace RenneNo.Core.Models
             catch (Exception ex)
             {
                 Logging.LogHelper.fnLogException(String.Format("{0}.{1}", MethodBase.GetCurrentMethod().DeclaringType.ToString(), MethodBase.GetCurrentMethod().Name), ex);
+                throw;
             }
         }
 
         /// <summary>
-        /// Singleton; the first call blocks on the network request, and a failed fetch is cached
-        /// for the life of the process.
+        /// Singleton; the first call blocks on the network request. A failed fetch throws and is
+        /// not kept, so the next call fetches again.
         /// </summary>
         public static DownloadPaths GetInstance() => downloadPaths.Value;
-        private static readonly Lazy<DownloadPaths> downloadPaths = new Lazy<DownloadPaths>(() => new DownloadPaths("https://updates.vendor.example/appliancesetup/configurations/Download_Paths.txt"));
+        private static readonly Lazy<DownloadPaths> downloadPaths = new Lazy<DownloadPaths>(() => new DownloadPaths("https://updates.vendor.example/appliancesetup/configurations/Download_Paths.txt"), System.Threading.LazyThreadSafetyMode.PublicationOnly);
     }
 }

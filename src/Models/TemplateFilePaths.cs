@@ -74,7 +74,7 @@ namespace RenneNo.Core.Models
             {
                 string strContents = string.Empty;
                 // The read is passed true here, unlike the version fetch. A failed read or a null
-                // result is caught below and leaves every URL null.
+                // result is caught below, logged and thrown on.
                 TemplateFilePaths templateFilePaths = JsonConvert.DeserializeObject<TemplateFilePaths>(GNetworking.fnReadContentsFromRemoteFile(strUrlOfFile, true));
                 strCorporatePortalLogoUrl = templateFilePaths.strCorporatePortalLogoUrl;
                 strLoginLogoUrl = templateFilePaths.strLoginLogoUrl;
@@ -87,6 +87,7 @@ namespace RenneNo.Core.Models
             catch (Exception ex)
             {
                 Logging.LogHelper.fnLogException($"{System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.ToString()}.{System.Reflection.MethodBase.GetCurrentMethod().Name}", ex);
+                throw;
             }
         }
 
@@ -96,8 +97,8 @@ namespace RenneNo.Core.Models
         /// <returns>An instance of TemplateFilePaths.</returns>
         public static TemplateFilePaths GetInstance()
         {
-            // The file is fetched once per process. The first result, including one with all-null
-            // URLs after a failure, is reused for every later call.
+            // A successful fetch is kept and reused for every later call. A failed fetch throws and
+            // is not kept, so the next call fetches again.
             return templateFilePaths.Value;
         }
 
@@ -107,7 +108,7 @@ namespace RenneNo.Core.Models
         private static readonly Lazy<TemplateFilePaths> templateFilePaths = new Lazy<TemplateFilePaths>(() =>
         {
             return new TemplateFilePaths("https://updates.vendor.example/appliancesetup/configurations/Template_File_Paths.txt");
-        });
+        }, System.Threading.LazyThreadSafetyMode.PublicationOnly);
 
         #endregion
 

@@ -1,7 +1,9 @@
+using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using Microsoft.Web.Administration;
 using Newtonsoft.Json;
@@ -40,6 +42,34 @@ namespace RenneNo.Core.Tests
 
             Assert.Equal(new[] { "corporate_portal_logo.png", "login_logo.png", "secure_sign_logo.png", "QuatefenConfig-Template.xml", "Log4Net.config.xml", "EmailTemplate.html" }.Select(f => strServer + "templates/" + f),
                 new[] { paths.strCorporatePortalLogoUrl, paths.strLoginLogoUrl, paths.strSecureSignLogoUrl, paths.strQuatefenConfigUrl, paths.strLog4NetUrl, paths.strEmailHtmlFileUrl });
+        }
+
+        [Fact]
+        public void TemplateFilePathsAndDownloadPaths_FetchAgainAfterAFailedFirstFetch()
+        {
+            // A domain of its own, so that both are fetched afresh.
+            AppDomain domain = AppDomain.CreateDomain("refetch", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(fnFetchAfterAFailure);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void fnFetchAfterAFailure()
+        {
+            // Logging off: this domain's logger would write to the same files as the tests' own.
+            ApplicationConfiguration.GetInstance().fnToggleLogFlag();
+            TestSupport.fnWithoutUpdateServer(() =>
+            {
+                Assert.ThrowsAny<WebException>(() => TemplateFilePaths.GetInstance());
+                Assert.ThrowsAny<WebException>(() => DownloadPaths.GetInstance());
+            });
+            Assert.Equal(strServer + "templates/Log4Net.config.xml", TemplateFilePaths.GetInstance().strLog4NetUrl);
+            Assert.Equal(strServer + "templates/Templates.zip", DownloadPaths.GetInstance().templatesUrl);
         }
 
         [Fact]
