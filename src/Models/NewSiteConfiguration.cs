@@ -496,8 +496,8 @@ namespace RenneNo.Core.Models
             try
             {
                 // The path and the encrypted password are stored before the certificate is loaded.
-                // If loading fails, they still hold the new values while the certificate keeps its
-                // old value.
+                // If loading fails, they still hold the new values and the certificate is cleared,
+                // so no earlier certificate stays in place of the new file.
                 this.strCertificatePath = strCertificatePath;
                 fnSetCertificateSecuredPassword(strCertificatePassword);
                 // MachineKeySet with PersistKeySet keeps the private key in the machine key store
@@ -508,6 +508,7 @@ namespace RenneNo.Core.Models
             catch (Exception ex)
             {
                 Logging.LogHelper.fnLogException($"{System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.ToString()}.{System.Reflection.MethodBase.GetCurrentMethod().Name}", ex);
+                certificate = null;
             }
         }
 

@@ -97,10 +97,9 @@ namespace RenneNo.Core.Tests
                 Assert.Equal(strPfx, configuration.fnGetCertificateFile());
                 Assert.Equal("pfxsecret", configuration.fnGetCertificatePassword());
 
-                // A wrong password: the certificate loaded before stays.
-                string strThumbprint = configuration.certificate.Thumbprint;
+                // A wrong password: the certificate loaded before is not kept for the new file.
                 configuration.fnSetCertificate(strPfx, "wrong");
-                Assert.Equal(strThumbprint, configuration.certificate.Thumbprint);
+                Assert.Null(configuration.certificate);
                 Assert.Equal("wrong", configuration.fnGetCertificatePassword());
             }
             finally
