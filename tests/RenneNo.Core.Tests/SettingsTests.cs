@@ -57,15 +57,7 @@ namespace RenneNo.Core.Tests
         public void MissingConfigurationGivesTheDefaults()
         {
             // A domain of its own, so that its ApplicationConfiguration is read afresh.
-            AppDomain domain = AppDomain.CreateDomain("noconfig", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.DoCallBack(fnLoadWithoutConfiguration);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            TestSupport.fnRunInNewDomain("noconfig", fnLoadWithoutConfiguration);
         }
 
         private static void fnLoadWithoutConfiguration()

@@ -64,6 +64,22 @@ namespace RenneNo.Core.Tests
         }
 
         /// <summary>
+        /// Runs a callback in a fresh AppDomain, so that the library's singletons are made anew.
+        /// </summary>
+        public static void fnRunInNewDomain(string strName, CrossAppDomainDelegate callback)
+        {
+            AppDomain domain = AppDomain.CreateDomain(strName, null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(callback);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>
         /// Runs an action while the update server can't be reached (through a proxy on a closed port).
         /// </summary>
         public static void fnWithoutUpdateServer(Action action)

@@ -48,15 +48,7 @@ namespace RenneNo.Core.Tests
         public void TemplateFilePathsAndDownloadPaths_FetchAgainAfterAFailedFirstFetch()
         {
             // A domain of its own, so that both are fetched afresh.
-            AppDomain domain = AppDomain.CreateDomain("refetch", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.DoCallBack(fnFetchAfterAFailure);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            TestSupport.fnRunInNewDomain("refetch", fnFetchAfterAFailure);
         }
 
         private static void fnFetchAfterAFailure()
