@@ -1,6 +1,5 @@
 using RenneNo.Core.Common;
 using RenneNo.Core.Logging;
-using Microsoft.Web.Administration;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,7 +4,6 @@ using System.Management;
 using System.IO;
 using RenneNo.Core.Common;
 using RenneNo.Core.Models;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using RenneNo.Core.Logging;
 

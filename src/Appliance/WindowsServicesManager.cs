@@ -4,17 +4,14 @@ using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Diagnostics;
-using System.IO.Compression;
 
 using System.ServiceProcess;
-using System.Management;
 using System.Threading;
 using System.Xml;
 using System.Net;
 using System.ComponentModel;
 
 using KSecure;
-using ConfigReader;
 
 using RenneNo.Core.Logging;
 using RenneNo.Core.Common;
@@ -22,7 +19,6 @@ using RenneNo.Core.Models;
 
 using Microsoft.Win32;
 
-using Ionic.Zip;
 using MongoDB.Driver;
 
 namespace RenneNo.Core.Appliance

@@ -1,5 +1,3 @@
-using System.Xml.Schema;
-
 namespace RenneNo.Core.Configuration
 {
     /// <summary>

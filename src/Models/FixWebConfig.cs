@@ -1,9 +1,4 @@
-using ConfigReader;
-using RenneNo.Core.Common;
-using RenneNo.Core.Logging;
 using System;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
 
 namespace RenneNo.Core.Models
 {

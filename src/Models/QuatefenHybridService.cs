@@ -1,6 +1,5 @@
 using RenneNo.Core.Common;
 using RenneNo.Core.Logging;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

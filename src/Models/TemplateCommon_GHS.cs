@@ -1,4 +1,3 @@
-using RenneNo.Core.Logging;
 using Newtonsoft.Json;
 
 namespace RenneNo.Core.Models

@@ -1,7 +1,6 @@
 using KSecure;
 using Microsoft.Web.Administration;
 using Microsoft.Win32;
-using MongoDB.Bson;
 using RenneNo.Core.Appliance;
 using RenneNo.Core.Models;
 using RenneNo.Core.Sites;
@@ -12,7 +11,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Xml;
 using Xunit;
 using YamlDotNet.Serialization;
 
