@@ -48,7 +48,7 @@ namespace Microsoft.Web.Administration
             get
             {
                 string text = Xml.Attr(Element, attributeName);
-                return bool.TryParse(text, out bool flag) ? flag : (object)text;
+                return bool.TryParse(text, out bool flag) ? flag : text;
             }
             set
             {
