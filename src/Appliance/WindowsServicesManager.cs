@@ -729,7 +729,7 @@ namespace RenneNo.Core.Appliance
             try
             {
                 string strUnzipFrom = System.IO.Path.Combine(ApplicationConfiguration.GetInstance().strInstallersPath, strFileName);
-                string strUnzipTo = System.IO.Path.Combine(ApplicationConfiguration.GetInstance().strInstallersPath);
+                string strUnzipTo = ApplicationConfiguration.GetInstance().strInstallersPath;
 
                 string strRandomKey = string.Empty;
                 SymmIOS.Decrypt("<ENCRYPTED_ZIP_PASSWORD>", KSecure.Constants.IOSEXCHANGE, out strRandomKey);

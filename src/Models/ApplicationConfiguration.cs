@@ -87,7 +87,6 @@ namespace RenneNo.Core.Models
                 bEnableLogging = applicationConfiguration.bEnableLogging;
                 bSkipMongo = applicationConfiguration.bSkipMongo;
 
-                applicationConfiguration = null;
                 bIsLoaded = true;
 
                 // Runs only after a successful load; if loading throws, the folders are never

@@ -72,8 +72,6 @@ namespace RenneNo.Core.Models
                 gdssVersions = downloadPaths.gdssVersions;
 
                 templatesUrl = downloadPaths.templatesUrl;
-
-                downloadPaths = null;
             }
             catch (Exception ex)
             {

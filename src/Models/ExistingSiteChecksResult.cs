@@ -59,8 +59,6 @@ namespace RenneNo.Core.Models
                 if (Directory.Exists(strPathOfWorkspace) && Directory.EnumerateFiles(strPathOfWorkspace, "*.*", SearchOption.AllDirectories).Count() > 0)
                     workspace = new EndpointResult();
 
-                strPathOfWorkspace = String.Empty;
-
                 strPathOfWorkspace = Path.Combine(strPathOfVirtualHosts, "quatefen_adauth");
                 if (Directory.Exists(strPathOfWorkspace) && Directory.EnumerateFiles(strPathOfWorkspace, "*.*", SearchOption.AllDirectories).Count() > 0)
                     adauth = new EndpointResult();

@@ -60,7 +60,6 @@ namespace RenneNo.Core.Models
             this.strManagerUrl = strManagerUrl;
             this.strGwaUrl = strGwaUrl;
             this.strGwpHybridUrl = strGwpHybridUrl;
-            this.strWorkspaceUrl = strWorkspaceUrl;
         }
 
         /// <summary>

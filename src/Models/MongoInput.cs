@@ -50,7 +50,7 @@ namespace RenneNo.Core.Models
                 SymmIOS.Decrypt(strPassword, KSecure.Constants.IOSEXCHANGE, out dString);
 
                 return SymmIOS.Encrypt(
-                    $"Port Number : {strPortNumber}{"\n"}Data Directory Path : {strDataDirectoryPath}{"\n"}Log Directory path : {strLogDirectoryPath}{"\n"}Database : {strDatabase}{"\n"}Username : {strUsername}{"\n"}Password : {dString}{"\n"}Service Name : {strServiceName}{"\n"}Service Display Name : {strServiceDisplayName}{"\n"}",
+                    $"Port Number : {strPortNumber}\nData Directory Path : {strDataDirectoryPath}\nLog Directory path : {strLogDirectoryPath}\nDatabase : {strDatabase}\nUsername : {strUsername}\nPassword : {dString}\nService Name : {strServiceName}\nService Display Name : {strServiceDisplayName}\n",
                     KSecure.Constants.IOSEXCHANGE);
             }
             catch (Exception)

@@ -44,9 +44,7 @@ namespace RenneNo.Core.Models
                 string strFilePath = "https://updates.vendor.example/appliancesetup/configurations/Quatefen_Digital_Sign_Service.txt";
                 LogHelper.fnLogInfo($"Fetching Quatefen Digital Sign Service Information from {strFilePath}.");
 
-                string strJsonString = string.Empty;
-
-                strJsonString = GNetworking.fnReadContentsFromRemoteFile(strFilePath, true);
+                string strJsonString = GNetworking.fnReadContentsFromRemoteFile(strFilePath, true);
 
                 JObject serviceConfig = JObject.Parse(strJsonString);
 

@@ -39,9 +39,7 @@ namespace RenneNo.Core.Models
                 string strFilePath = "https://updates.vendor.example/appliancesetup/configurations/Quatefen_Hybrid_Service.txt";
                 LogHelper.fnLogInfo($"Fetching Quatefen Hybrid Service Information from {strFilePath}.");
 
-                string strJsonString = string.Empty;
-
-                strJsonString = GNetworking.fnReadContentsFromRemoteFile(strFilePath, true);
+                string strJsonString = GNetworking.fnReadContentsFromRemoteFile(strFilePath, true);
 
                 JObject serviceConfig = JObject.Parse(strJsonString);
 

@@ -72,7 +72,6 @@ namespace RenneNo.Core.Models
         {
             try
             {
-                string strContents = string.Empty;
                 // The read is passed true here, unlike the version fetch. A failed read or a null
                 // result is caught below, logged and thrown on.
                 TemplateFilePaths templateFilePaths = JsonConvert.DeserializeObject<TemplateFilePaths>(GNetworking.fnReadContentsFromRemoteFile(strUrlOfFile, true));
@@ -82,7 +81,6 @@ namespace RenneNo.Core.Models
                 strQuatefenConfigUrl = templateFilePaths.strQuatefenConfigUrl;
                 strLog4NetUrl = templateFilePaths.strLog4NetUrl;
                 strEmailHtmlFileUrl = templateFilePaths.strEmailHtmlFileUrl;
-                templateFilePaths = null;
             }
             catch (Exception ex)
             {

@@ -50,7 +50,6 @@ namespace RenneNo.Core.Models
             {
 
                 Logging.LogHelper.fnLogInfo($"Fetching Web.config template from {strUrlOfFile}.");
-                string strContents = string.Empty;
                 // Any fetch or parse failure becomes an empty list, so GetValues returns null
                 // rather than throwing.
                 return JsonConvert.DeserializeObject<List<WebConfig>>(GNetworking.fnReadContentsFromRemoteFile(strUrlOfFile, true));
