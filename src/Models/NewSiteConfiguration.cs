@@ -1,3 +1,4 @@
+using RenneNo.Core.Common;
 using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -368,7 +369,7 @@ namespace RenneNo.Core.Models
         {
             // Selecting SMTP leaves any earlier Exchange fields in place. Only iEmailServerType
             // says which set applies.
-            iEmailServerType = 1;
+            iEmailServerType = (int)EnumQuatefenEmailIntegration.SMTP;
             this.strSMTPServer = strSMTPServer;
             this.iSMTPPort = iSMTPPort;
             this.strSMTPLoginID = strSMTPLoginID;
@@ -388,7 +389,7 @@ namespace RenneNo.Core.Models
         {
             // Selecting Exchange leaves any earlier SMTP fields in place. iEmailServerType decides
             // which set is used.
-            iEmailServerType = 0;
+            iEmailServerType = (int)EnumQuatefenEmailIntegration.EXCHANGE;
             this.strExchangeURL = strExchangeURL;
             this.strExchangeUser = strExchangeUser;
             fnSetExchangeSecuredPassword(strExchangePassword);
