@@ -77,11 +77,11 @@ namespace RenneNo.Core.Appliance
                 {
                     // The null-conditional covers a missing key, which yields the "IIS Not
                     // Installed." text rather than null; null is returned only on an exception.
-                    var strVal = componentsKey?.GetValue("VersionString");
+                    var objValue = componentsKey?.GetValue("VersionString");
 
-                    if (strVal != null)
+                    if (objValue != null)
                     {
-                        return strVal.ToString();
+                        return objValue.ToString();
                     }
                     else
                     {
@@ -110,8 +110,8 @@ namespace RenneNo.Core.Appliance
                 {
                     // If the InetStp key is absent, componentsKey is null and this call throws;
                     // the catch then reports false.
-                    var strVal = componentsKey.GetValue("MajorVersion");
-                    if (strVal != null)
+                    var objValue = componentsKey.GetValue("MajorVersion");
+                    if (objValue != null)
                     {
                         return true;
                     }
@@ -380,9 +380,8 @@ namespace RenneNo.Core.Appliance
 
                 foreach (var cert in store.Certificates)
                 {
-                    // toBeChecked records that the certificate failed the export check, so the
-                    // branches below leave it out.
-                    bool isExportable = true, toBeChecked = false;
+                    // toBeLeftOut records that the certificate failed the export check.
+                    bool isExportable = true, toBeLeftOut = false;
 
                     if (bShouldBeExportable)
                     {
@@ -400,7 +399,7 @@ namespace RenneNo.Core.Appliance
 
                         if (!isExportable)
                         {
-                            toBeChecked = true;
+                            toBeLeftOut = true;
                         }
                     }
 
@@ -408,12 +407,12 @@ namespace RenneNo.Core.Appliance
                     {
                         // Expiry is compared against local time, matching NotAfter, which is also
                         // reported in local time.
-                        if (cert.NotAfter > DateTime.Now && !toBeChecked)
+                        if (cert.NotAfter > DateTime.Now && !toBeLeftOut)
                         {
                             lstValidCerts.Add(cert);
                         }
                     }
-                    else if(!toBeChecked)
+                    else if(!toBeLeftOut)
                     {
                         lstValidCerts.Add(cert);
                     }

@@ -275,12 +275,12 @@ namespace RenneNo.Core.Appliance
             {
                 if (isZipDownloaded())
                 {
-                    string strZipExtactPath = strMongoZipPath.Replace(".zip", string.Empty);
-                    if (Directory.Exists(strZipExtactPath))
+                    string strZipExtractPath = strMongoZipPath.Replace(".zip", string.Empty);
+                    if (Directory.Exists(strZipExtractPath))
                     {
-                        Directory.Delete(strZipExtactPath, true);
+                        Directory.Delete(strZipExtractPath, true);
                     }
-                    ZipFile.ExtractToDirectory(strMongoZipPath, strZipExtactPath);
+                    ZipFile.ExtractToDirectory(strMongoZipPath, strZipExtractPath);
                     return true;
                 }
                 return false;
@@ -297,9 +297,9 @@ namespace RenneNo.Core.Appliance
             try
             {
                 LogHelper.fnLogInfo("Verifying Unzipped MongoDB Files.");
-                List<string> listOfmongod = GApplianceUtil.fnDeserialiseListStringJson("MongoDB_Binaries.txt");
+                List<string> listOfMongoFiles = GApplianceUtil.fnDeserialiseListStringJson("MongoDB_Binaries.txt");
                 string strMongoStagingDirectoryPath = strMongoZipPath.Replace(".zip", string.Empty);
-                foreach (string strMongoFileName in listOfmongod)
+                foreach (string strMongoFileName in listOfMongoFiles)
                 {
                     if(!File.Exists(Path.Combine(strMongoStagingDirectoryPath, strMongoFileName)))
                     {
@@ -447,9 +447,9 @@ namespace RenneNo.Core.Appliance
             {
                 string commandToRun = "cmd";
                 string strArguments = string.Format(@"/C {0} --config ""{1}"" --install --serviceName {2} --serviceDisplayName ""{3}""", "mongod.exe", strPathToConfigurationFile, strMongoServiceName.Replace(" ", "_"), strMongoServiceDisplayName);
-                string strMongModPath = Path.Combine(strMongoLocalDirectory, "bin");
-                LogHelper.fnLogInfo(string.Format("Installing MongoDB Server as a Windows Service from - {0} with Service Name - {1} and Service Display Name - {2}.", Path.Combine(strMongModPath, "mongod.exe"), strMongoServiceName, strMongoServiceDisplayName));
-                string strResult = GApplianceUtil.fnRunProcess(commandToRun, strArguments, strMongModPath);
+                string strMongoBinPath = Path.Combine(strMongoLocalDirectory, "bin");
+                LogHelper.fnLogInfo(string.Format("Installing MongoDB Server as a Windows Service from - {0} with Service Name - {1} and Service Display Name - {2}.", Path.Combine(strMongoBinPath, "mongod.exe"), strMongoServiceName, strMongoServiceDisplayName));
+                string strResult = GApplianceUtil.fnRunProcess(commandToRun, strArguments, strMongoBinPath);
                 if ((strResult.Contains("error")) || (strResult.Contains("Error")) || (strResult.Contains("Exception")) || (strResult.Contains("exception")))
                 {
                     LogHelper.fnLogInfo("MongoDB Service failed to install.", strResult);

@@ -49,10 +49,10 @@ namespace RenneNo.Core.Appliance
                 {
                     if (registryKey != null)
                     {
-                        Object o = registryKey.GetValue("Installed");
+                        Object objInstalled = registryKey.GetValue("Installed");
                         // Equals(1) matches only a boxed Int32 of 1, as a REG_DWORD value reads
                         // back; a string "1" or a different number counts as not installed.
-                        if (o != null && o.Equals(1))
+                        if (objInstalled != null && objInstalled.Equals(1))
                         {
                             bIsGivenRuntimeInstalled = true; /*installed*/
                         }

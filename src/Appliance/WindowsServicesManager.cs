@@ -394,22 +394,22 @@ namespace RenneNo.Core.Appliance
                 {
                     LogHelper.fnLogInfo(string.Format("Copying site settings for GHS from site '{0}'.", site.strSiteName));
                     bool result = true;
-                    string strManagerInstalledInteropDLLPath = string.Empty;
+                    string strSiteWebConfigPath = string.Empty;
                     string strFileToUpdate = "C:\\Program Files (x86)\\Quatefen Limited\\Quatefen Hybrid Service\\QuatefenHybridService.exe.config";
                     if (site.siteManager != null)
                     {
-                        strManagerInstalledInteropDLLPath = System.IO.Path.Combine(site.siteManager.strPhysicalPath, "Web.config");
+                        strSiteWebConfigPath = System.IO.Path.Combine(site.siteManager.strPhysicalPath, "Web.config");
                     }
                     else if (site.siteWorkspace != null)
                     {
-                        strManagerInstalledInteropDLLPath = System.IO.Path.Combine(site.siteWorkspace.strPhysicalPath, "Web.config");
+                        strSiteWebConfigPath = System.IO.Path.Combine(site.siteWorkspace.strPhysicalPath, "Web.config");
                     }
 
-                    if (!string.IsNullOrEmpty(strManagerInstalledInteropDLLPath) && File.Exists(strManagerInstalledInteropDLLPath)
+                    if (!string.IsNullOrEmpty(strSiteWebConfigPath) && File.Exists(strSiteWebConfigPath)
                         && !string.IsNullOrEmpty(strFileToUpdate) && File.Exists(strFileToUpdate))
                     {
                         XmlDocument sourceXML = new XmlDocument();
-                        sourceXML.Load(strManagerInstalledInteropDLLPath);
+                        sourceXML.Load(strSiteWebConfigPath);
 
                         XmlDocument targetXML = new XmlDocument();
                         targetXML.Load(strFileToUpdate);
@@ -615,7 +615,7 @@ namespace RenneNo.Core.Appliance
                 if (isGivenServiceInstalled(strServiceName))
                 {
                     string keyPath = string.Empty;
-                    string strAppliancePath = string.Empty;
+                    string strServiceExePath = string.Empty;
 
                     switch (strServiceName)
                     {
@@ -629,25 +629,25 @@ namespace RenneNo.Core.Appliance
 
                     using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath))
                     {
-                        Object o = key.GetValue("ImagePath");
-                        if (o != null)
+                        Object objImagePath = key.GetValue("ImagePath");
+                        if (objImagePath != null)
                         {
-                            strAppliancePath = o.ToString();
+                            strServiceExePath = objImagePath.ToString();
                         }
                     }
 
-                    if (strAppliancePath.Contains("\""))
+                    if (strServiceExePath.Contains("\""))
                     {
-                        strAppliancePath = strAppliancePath.Replace("\"", "");
+                        strServiceExePath = strServiceExePath.Replace("\"", "");
                     }
 
-                    if (String.IsNullOrEmpty(strAppliancePath))
+                    if (String.IsNullOrEmpty(strServiceExePath))
                     {
                         return "Not Installed.";
                     }
                     else
                     {
-                        FileVersionInfo installedAppProductVersion = FileVersionInfo.GetVersionInfo(strAppliancePath);
+                        FileVersionInfo installedAppProductVersion = FileVersionInfo.GetVersionInfo(strServiceExePath);
                         return installedAppProductVersion.FileVersion;
                     }
                 }
@@ -731,14 +731,14 @@ namespace RenneNo.Core.Appliance
                 string strUnzipFrom = System.IO.Path.Combine(ApplicationConfiguration.GetInstance().strInstallersPath, strFileName);
                 string strUnzipTo = ApplicationConfiguration.GetInstance().strInstallersPath;
 
-                string strRandomKey = string.Empty;
-                SymmIOS.Decrypt("<ENCRYPTED_ZIP_PASSWORD>", KSecure.Constants.IOSEXCHANGE, out strRandomKey);
+                string strZipPassword = string.Empty;
+                SymmIOS.Decrypt("<ENCRYPTED_ZIP_PASSWORD>", KSecure.Constants.IOSEXCHANGE, out strZipPassword);
 
                 LogHelper.fnLogInfo(string.Format("Unzipping {0} to {1}.", strUnzipFrom, strUnzipTo));
-                using (Ionic.Zip.ZipFile zip2 = Ionic.Zip.ZipFile.Read(strUnzipFrom))
+                using (Ionic.Zip.ZipFile zipFile = Ionic.Zip.ZipFile.Read(strUnzipFrom))
                 {
-                    zip2.Password = strRandomKey;
-                    zip2.ExtractAll(strUnzipTo, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
+                    zipFile.Password = strZipPassword;
+                    zipFile.ExtractAll(strUnzipTo, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                 }
 
                 //Added to give extra time to unzip
@@ -805,20 +805,20 @@ namespace RenneNo.Core.Appliance
             try
             {
                 string strInstallFrom = string.Empty;
-                bool bIsInstalled = false;
+                bool bToBeInstalled = false;
                 switch (strServiceName)
                 {
                     case strGHSName:
                         strInstallFrom = @"C:\Program Files (x86)\Quatefen Limited\Quatefen Hybrid Service\QuatefenHybridService.exe";
-                        bIsInstalled = !isGHSInstalled() ? File.Exists(strInstallFrom) : false;
+                        bToBeInstalled = !isGHSInstalled() ? File.Exists(strInstallFrom) : false;
                         break;
                     case strGDSSName:
                         strInstallFrom = @"C:\Program Files (x86)\Quatefen Limited\QuatefenDigitalSignServiceHybrid\SecureSignService.exe";
-                        bIsInstalled = !isGDSSInstalled() ? File.Exists(strInstallFrom) : false;
+                        bToBeInstalled = !isGDSSInstalled() ? File.Exists(strInstallFrom) : false;
                         break;
                 }
 
-                if (bIsInstalled)
+                if (bToBeInstalled)
                 {
                     LogHelper.fnLogInfo(string.Format("Installing {0} from {1}.", strServiceName, strInstallFrom));
                     string strOutputForProcessInstallService = GApplianceUtil.fnRunProcess("cmd", string.Format("/C SC CREATE \"{0}\" binPath=\"{1}\" start=\"auto\"", strServiceName, strInstallFrom), ".\\");
@@ -901,14 +901,14 @@ namespace RenneNo.Core.Appliance
                 #region Add StopService to uninstall service
                 fnStopGivenService(strServiceName);
                 #endregion
-                string strOutputOfUnzip = GApplianceUtil.fnRunProcess("cmd", string.Format("/C SC DELETE \"{0}\"", strServiceName), ".\\");
-                if (!strOutputOfUnzip.Contains("Error") && !strOutputOfUnzip.Contains("error") && !strOutputOfUnzip.Contains("Exception") && !strOutputOfUnzip.Contains("exception"))
+                string strOutputOfUninstall = GApplianceUtil.fnRunProcess("cmd", string.Format("/C SC DELETE \"{0}\"", strServiceName), ".\\");
+                if (!strOutputOfUninstall.Contains("Error") && !strOutputOfUninstall.Contains("error") && !strOutputOfUninstall.Contains("Exception") && !strOutputOfUninstall.Contains("exception"))
                 {
                     return true;
                 }
                 else
                 {
-                    LogHelper.fnLogInfo(string.Format("Error While uninstalling Service {0}.", strServiceName), strOutputOfUnzip);
+                    LogHelper.fnLogInfo(string.Format("Error While uninstalling Service {0}.", strServiceName), strOutputOfUninstall);
                     return false;
                 }
             }
