@@ -217,27 +217,27 @@ namespace RenneNo.Core.Models
         {
             try
             {
-                List<string> lstMissingSni = new List<string>();
+                List<string> lstMissingSsl = new List<string>();
 
                 if (!manager.hasSslCertificate)
-                    lstMissingSni.Add("Manager");
+                    lstMissingSsl.Add("Manager");
 
                 if (!gwa.hasSslCertificate)
-                    lstMissingSni.Add("GWA");
+                    lstMissingSsl.Add("GWA");
 
                 if (!gwpHybrid.hasSslCertificate)
-                    lstMissingSni.Add("GWP Hybrid");
+                    lstMissingSsl.Add("GWP Hybrid");
 
                 if (!hybridTools.hasSslCertificate)
-                    lstMissingSni.Add("Hybrid Tools");
+                    lstMissingSsl.Add("Hybrid Tools");
 
                 if (workspace != null && !workspace.hasSslCertificate)
-                    lstMissingSni.Add("Workspace");
+                    lstMissingSsl.Add("Workspace");
 
                 if (adauth != null && !adauth.hasSslCertificate)
-                    lstMissingSni.Add("Ad Auth");
+                    lstMissingSsl.Add("Ad Auth");
 
-                return lstMissingSni;
+                return lstMissingSsl;
             }
             catch (Exception ex)
             {

@@ -46,11 +46,11 @@ namespace RenneNo.Core.Models
         {
             try
             {
-                string dString;
-                SymmIOS.Decrypt(strPassword, KSecure.Constants.IOSEXCHANGE, out dString);
+                string strDecryptedPassword;
+                SymmIOS.Decrypt(strPassword, KSecure.Constants.IOSEXCHANGE, out strDecryptedPassword);
 
                 return SymmIOS.Encrypt(
-                    $"Port Number : {strPortNumber}\nData Directory Path : {strDataDirectoryPath}\nLog Directory path : {strLogDirectoryPath}\nDatabase : {strDatabase}\nUsername : {strUsername}\nPassword : {dString}\nService Name : {strServiceName}\nService Display Name : {strServiceDisplayName}\n",
+                    $"Port Number : {strPortNumber}\nData Directory Path : {strDataDirectoryPath}\nLog Directory path : {strLogDirectoryPath}\nDatabase : {strDatabase}\nUsername : {strUsername}\nPassword : {strDecryptedPassword}\nService Name : {strServiceName}\nService Display Name : {strServiceDisplayName}\n",
                     KSecure.Constants.IOSEXCHANGE);
             }
             catch (Exception)

@@ -134,12 +134,12 @@ namespace RenneNo.Core.Models
                                                         // validOnly false returns expired or untrusted
                                                         // certificates as well, so their expiry date is
                                                         // still recorded.
-                                                        X509Certificate2Collection xc = x509Store.Certificates.Find(X509FindType.FindByThumbprint,
+                                                        X509Certificate2Collection x509Certificates = x509Store.Certificates.Find(X509FindType.FindByThumbprint,
                                                            thumbprintSB.ToString().ToUpper(), validOnly: false);
 
-                                                        if (xc.Count > 0)
+                                                        if (x509Certificates.Count > 0)
                                                         {
-                                                            X509Certificate2 cert = xc[0];
+                                                            X509Certificate2 cert = x509Certificates[0];
                                                             tempEndpoint.certificate.setCertificateExpiryDate(cert.NotAfter);
                                                         }
                                                     }
