@@ -115,7 +115,7 @@ namespace RenneNo.Core.Exceptions
                         isRollbackSuccessful = fnRollBack_BinariesCheckException();
                         break;
                     case NewSiteProcessExceptionCode.DownloadBinariesException:
-                        isRollbackSuccessful = fnRollBack_DownloadBinariesExcpetion();
+                        isRollbackSuccessful = fnRollBack_DownloadBinariesException();
                         break;
                     case NewSiteProcessExceptionCode.UnzipBinariesException:
                         isRollbackSuccessful = fnRollBack_UnzipBinariesException();
@@ -231,7 +231,7 @@ namespace RenneNo.Core.Exceptions
         /// <summary>
         /// Undoes the folders and certificate first, then deletes the downloaded zip.
         /// </summary>
-        private bool fnRollBack_DownloadBinariesExcpetion()
+        private bool fnRollBack_DownloadBinariesException()
         {
             try
             {
@@ -256,7 +256,7 @@ namespace RenneNo.Core.Exceptions
             try
             {
                 //Rollback lower stages
-                bool result = fnRollBack_DownloadBinariesExcpetion();
+                bool result = fnRollBack_DownloadBinariesException();
                 dynamicMethod = typeof(NewSiteManager).GetMethod("fnDeleteUnzippedBinaries", BindingFlags.NonPublic | BindingFlags.Instance);
                 return ((bool)(dynamicMethod.Invoke(newSiteManager, new object[] { newSiteConfiguration })) && result);
             }
