@@ -88,8 +88,8 @@ namespace RenneNo.Core.Models
 
         /// <summary>
         /// Matching is done after lowercasing and trimming, and the first substring match wins.
-        /// "gwp" must come before "hybrid", so "gwp hybrid" maps to the GWP path. The second "gwa"
-        /// test can never match. A null name or no match is logged and returns an empty string.
+        /// "gwp" must come before "hybrid", so "gwp hybrid" maps to the GWP path. A null name or no
+        /// match is logged and returns an empty string.
         /// </summary>
         public String fnGetPhysicalPathUsingEndpointName(string strEndpointName)
         {
@@ -105,9 +105,6 @@ namespace RenneNo.Core.Models
 
                 if (strEndpointName.Contains("gwp"))
                     return strGwpHybridPath;
-
-                if (strEndpointName.Contains("gwa"))
-                    return strGwaPath;
 
                 if (strEndpointName.Contains("hybrid"))
                     return strHybridToolsPath;
