@@ -139,7 +139,7 @@ namespace RenneNo.Core.Appliance
         /// <returns>Path where mongod.exe is located.</returns>
         public string fnGetBinPathOfMongoService(string strMongoServiceName)
         {
-            /// Present in - @"System\CurrentControlSet\Services\MongoDB"
+            // Present in - @"System\CurrentControlSet\Services\MongoDB"
             try
             {
                 LogHelper.fnLogInfo(string.Format("Getting Bin Path of MongoDB Service installed on the current machine with name - {0}.", strMongoServiceName));

@@ -898,9 +898,7 @@ namespace RenneNo.Core.Appliance
                 {
                     strServiceName = strGHSName;
                 }
-                #region Add StopService to uninstall service
                 fnStopGivenService(strServiceName);
-                #endregion
                 string strOutputOfUninstall = GApplianceUtil.fnRunProcess("cmd", string.Format("/C SC DELETE \"{0}\"", strServiceName), ".\\");
                 if (!strOutputOfUninstall.Contains("Error") && !strOutputOfUninstall.Contains("error") && !strOutputOfUninstall.Contains("Exception") && !strOutputOfUninstall.Contains("exception"))
                 {
