@@ -380,8 +380,8 @@ namespace RenneNo.Core.Appliance
 
                 foreach (var cert in store.Certificates)
                 {
-                    // toBeLeftOut records that the certificate failed the export check.
-                    bool isExportable = true, toBeLeftOut = false;
+                    // isExportable stays true when no export check is asked for.
+                    bool isExportable = true;
 
                     if (bShouldBeExportable)
                     {
@@ -396,23 +396,18 @@ namespace RenneNo.Core.Appliance
                         {
                             isExportable = false;
                         }
-
-                        if (!isExportable)
-                        {
-                            toBeLeftOut = true;
-                        }
                     }
 
                     if (bIgnoreExpired)
                     {
                         // Expiry is compared against local time, matching NotAfter, which is also
                         // reported in local time.
-                        if (cert.NotAfter > DateTime.Now && !toBeLeftOut)
+                        if (cert.NotAfter > DateTime.Now && isExportable)
                         {
                             lstValidCerts.Add(cert);
                         }
                     }
-                    else if(!toBeLeftOut)
+                    else if(isExportable)
                     {
                         lstValidCerts.Add(cert);
                     }
